@@ -1,0 +1,42 @@
+using UnityEngine;
+
+namespace TalviRen.VideoPlayer
+{
+    /// <summary>
+    /// Turns the mesh inside out so that a sphere can be viewed from inside.
+    /// </summary>
+    [RequireComponent(typeof(MeshFilter))]
+    public class ReverseNormals : MonoBehaviour
+    {
+        // Start is called before the first frame update
+        void Start()
+        {
+            MeshFilter filter = GetComponent(typeof(MeshFilter)) as MeshFilter;
+            if (filter != null)
+            {
+                // Reading .mesh makes a per-object copy, so the shared mesh asset is left
+                // unchanged.
+                Mesh mesh = filter.mesh;
+
+                Vector3[] normals = mesh.normals;
+                for (int i = 0; i < normals.Length; i++)
+                    normals[i] = -normals[i];
+                mesh.normals = normals;
+
+                for (int m = 0; m < mesh.subMeshCount; m++)
+                {
+                    int[] triangles = mesh.GetTriangles(m);
+                    for (int i = 0; i < triangles.Length; i += 3)
+                    {
+                        // Swapping two indices flips the winding, so back-face culling now keeps
+                        // the inner faces.
+                        int temp = triangles[i + 0];
+                        triangles[i + 0] = triangles[i + 1];
+                        triangles[i + 1] = temp;
+                    }
+                    mesh.SetTriangles(triangles, m);
+                }
+            }
+        }
+    }
+}
