@@ -2,6 +2,7 @@ using Obletro.Api;
 using Obletro.Creator;
 using Obletro.Creator.SelectContent;
 using Obletro.DeviceCommunication;
+using Obletro.DeviceCommunication.ApplicationData;
 using Obletro.Dashboard.CreateGroups;
 using Obletro.Dashboard.SelectStudent;
 using Obletro.Dashboard.StartLessons;

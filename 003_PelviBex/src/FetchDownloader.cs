@@ -188,12 +188,12 @@ public class FetchDownloader : AUpdatingDownloader
     private void RegisterListener()
     {
         Debug.Log("Registering listener");
-        fetchHelper.RegisterListener(OnAdded, OnQueued,
-                OnWaitingForNetwork, OnCompleted,
-                OnError, OnDownloadBlockUpdated,
-                OnStarted, OnProgress,
-                OnPaused, OnResumed,
-                OnCancelled, OnRemoved, OnDeleted);
+        fetchHelper.RegisterListener(new FetchHelper.DownloadFunc(OnAdded), new FetchHelper.QueuedFunc(OnQueued),
+                new FetchHelper.DownloadFunc(OnWaitingForNetwork), new FetchHelper.DownloadFunc(OnCompleted),
+                new FetchHelper.DownloadErrorFunc(OnError), new FetchHelper.DownloadBlockUpdatedFunc(OnDownloadBlockUpdated),
+                new FetchHelper.StartedFunc(OnStarted), new FetchHelper.ProgressFunc(OnProgress),
+                new FetchHelper.DownloadFunc(OnPaused), new FetchHelper.DownloadFunc(OnResumed),
+                new FetchHelper.DownloadFunc(OnCancelled), new FetchHelper.DownloadFunc(OnRemoved), new FetchHelper.DownloadFunc(OnDeleted));
     }
 
     private void OnAdded(AndroidJavaObject download)
@@ -451,4 +451,35 @@ public class FetchDownloader : AUpdatingDownloader
             callback?.Invoke(downloads);
         });
     }
+}
+
+public enum FetchEnqueueAction
+{
+    /// <summary>
+    /// -1 means leave the request's enqueue action unset; the other values are passed as ints to
+    /// the Java EnqueueAction.valueOf.
+    /// </summary>
+    Default = -1,
+    ReplaceExisting = 0,
+    IncrementFileName = 1,
+    DoNotEnqueueIfExisting = 2,
+    UpdateAccordingly = 3
+}
+
+    
+/// <summary>
+/// Values must stay in step with nl.ElraNo.Status, since callers cast between the two by number.
+/// </summary>
+public enum FetchStatus
+{
+    None = 0,
+    Queued = 1,
+    Downloading = 2,
+    Paused = 3,
+    Completed = 4,
+    Cancelled = 5,
+    Failed = 6,
+    Removed = 7,
+    Deleted = 8,
+    Added = 9
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.IO;
 
 using UnityEngine;
-using Unity.ElraNo;
 using UnityEngine.Events;
 using System;
 

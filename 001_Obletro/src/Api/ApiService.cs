@@ -27,7 +27,7 @@ namespace Obletro.Api
         /// Relative paths resolve against this base. A leading slash resolves from the host root,
         /// which here gives the same URL as a path without it.
         /// </summary>
-        private static readonly Uri BaseUri = new Uri("https://api.showplayer.example/");
+        private static readonly Uri BaseUri = new Uri(Environment.GetEnvironmentVariable("OBLETRO_API_URL") ?? "https://api.showplayer.example/");
 
         public ApiService()
         {

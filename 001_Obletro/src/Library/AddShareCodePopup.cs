@@ -38,7 +38,7 @@ namespace Obletro.Library
         {
             loadingContainer.SetActive(true);
             // Close runs only when the request completes without throwing.
-            await libraryController.AddSharedContent(sharecode: shareCodeText.text);
+            await libraryController.AddSharedContent(shareCode: shareCodeText.text);
             Close();
         }
 

@@ -417,7 +417,7 @@ namespace Obletro.Library {
                 } catch (NotFoundException) {
                     Debug.Log($"Remove cached video {videoId} because it is found anymore");
 
-                    PlayerPrefsPreloadSelector.RemoveForcedPreloadedMedia(videoId);
+                    PlayerPrefsPreloadSelector.RemoveForcedPreloadedMedia(new[] { videoId });
                 }
             }
 

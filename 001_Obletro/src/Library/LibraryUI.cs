@@ -1,9 +1,6 @@
 using Obletro.Api;
 using Obletro.Creator;
 using Obletro.Data.Api.Model;
-using Obletro.Discipleship.Core;
-using Obletro.Extensions;
-using Obletro.Services;
 using Obletro.Thumbnails;
 using Obletro.UI;
 using Obletro.UI.Popup;
@@ -83,7 +80,7 @@ namespace Obletro.Library
             }
 
             isLoadingContentFromAPI = true;
-            var loading = fullScreenLoadingPopupFactory.Create(loadingText: "Bibliotheek laden...");
+            var loading = fullScreenLoadingPopupFactory.Create("Bibliotheek laden...", null);
 
             // Both requests are awaited one after the other, so the screen shows the loading popup
             // until both pages have arrived.
@@ -142,19 +139,19 @@ namespace Obletro.Library
                 // row.
                 var id = contents[i].Id;
                 var element = Instantiate(contentPrefab, contentParent);
-                element.Fill(title: contents[i].Title, video: false, id: id, showPreload: true, thumbnail);
+                element.Fill(title: contents[i].Title, toggled: false, id: id, showShareButton: true, thumbnail);
 
-                element.SetButtonStates(shouldDeleteBeEnabled: contents[i].can_delete,
-                    shouldEditBeEnabled: contents[i].can_edit);
+                element.SetButtonStates(canBeRemove: contents[i].can_delete,
+                    canBeEdited: contents[i].can_edit);
 
                 element.OnCheck = () => libraryController.PreloadLesson(id);
                 element.OnUncheck = () => libraryController.UndoPreloadLesson(id);
                 element.OnDeleteClicked = () =>
                 {
                     confirmPopupFactory.Create(
-                        title: "Let op!",
-                        text: "Weet je zeker dat je deze les wilt verwijderen?",
-                        confirmAction: () => { libraryController.RemoveLessonAsync(id).WrapErrors(); });
+                        "Let op!",
+                        "Weet je zeker dat je deze les wilt verwijderen?",
+                        () => { libraryController.RemoveLessonAsync(id).WrapErrors(); });
                 };
                 element.OnEditClicked = () =>
                 {
@@ -169,7 +166,7 @@ namespace Obletro.Library
                         errorPopupFactory.Create("Deze les is nog niet gedownload. Klik hem eerst aan voordat je hem gaat bewerken.");
                     }
                 };
-                element.OnShareClicked = () => sharePopupFactory.Create(lessonId: id);
+                element.OnShareClicked = () => sharePopupFactory.Create(id);
 
                 lessonInstances.Add(element);
             }
@@ -188,11 +185,11 @@ namespace Obletro.Library
                 var element = Instantiate(contentPrefab, videoContentParent);
                 // The projection/stereo suffix that UploadVideoUI adds to the title at upload is
                 // removed for display.
-                element.Fill(title: VideoNameHelper.RemoveSuffix(contents[i].Title), video: false, 
-                    id: id, showPreload: false, thumbnail);
+                element.Fill(title: VideoNameHelper.RemoveSuffix(contents[i].Title), toggled: false, 
+                    id: id, showShareButton: false, thumbnail);
 
-                element.SetButtonStates(shouldDeleteBeEnabled: contents[i].can_delete,
-                    shouldEditBeEnabled: contents[i].can_edit);
+                element.SetButtonStates(canBeRemove: contents[i].can_delete,
+                    canBeEdited: contents[i].can_edit);
 
                 element.OnCheck = () => libraryController.PreloadVideo(id);
                 element.OnUncheck = () => libraryController.UndoPreloadVideo(id);
@@ -200,9 +197,9 @@ namespace Obletro.Library
                 element.OnDeleteClicked += () =>
                 {
                     confirmPopupFactory.Create(
-                        title: "Let op!",
-                        text: "Weet je zeker dat je deze video wilt verwijderen?",
-                        confirmAction: () => { libraryController.RemoveVideoAsync(id).WrapErrors(); });
+                        "Let op!",
+                        "Weet je zeker dat je deze video wilt verwijderen?",
+                        () => { libraryController.RemoveVideoAsync(id).WrapErrors(); });
                 };
 
                 mediaInstances.Add(element);

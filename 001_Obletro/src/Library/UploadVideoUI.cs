@@ -76,8 +76,8 @@ namespace Obletro.Library
             editingContainer.SetActive(false);
 
             // Projection and stereo settings travel to the server only as a suffix on the title.
-            await libraryController.AddNewVideoAsync(selectedFile: new FileInfo(selectedFile)
-                , title: VideoNameHelper.AddSuffix(titleInput.text, selectedProjection, stereoPacking), isPublic: isPublic, progress: (p) =>
+            await libraryController.AddNewVideoAsync(fileInfo: new FileInfo(selectedFile)
+                , title: VideoNameHelper.AddSuffix(titleInput.text, selectedProjection, stereoPacking), isPublic: isPublic, progressUpdateAction: (p) =>
                 {
                     // p is a 0..1 fraction shown with one decimal, e.g. 0.4567 → 457 / 10 = 45.7%.
                     progressText.text = $"{Mathf.RoundToInt(p * 1000f) / 10f}%";

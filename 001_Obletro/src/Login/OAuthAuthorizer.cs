@@ -64,7 +64,7 @@ namespace Obletro.Login
 					print(theUrl);
 					if (System.Uri.TryCreate(theUrl, System.UriKind.Absolute, out var webAuthUri))
 					{
-						WrapProcess(Process.Start(webAuthUri.AbsoluteUri));
+						WrapProcess(Process.Start(new ProcessStartInfo(webAuthUri.AbsoluteUri) { UseShellExecute = true }));
 
 						var context = await listener.GetContextAsync();
 						SendLoginResponse(context.Response).WrapErrors();
@@ -122,7 +122,7 @@ namespace Obletro.Login
 		private async Task RefreshTimer(AuthToken accessToken, string refreshToken)
 		{
 			await Awaiters.Seconds(accessToken.exp - System.DateTimeOffset.Now.ToUnixTimeSeconds() - 60);
-			Debug.Log("Update refresh token");
+			UnityEngine.Debug.Log("Update refresh token");
 
 			var refreshedToken = await apiService.GetRefreshToken(new TokenRefreshBody { Refresh = refreshToken });
 			apiService.SetBearerToken(refreshedToken.Access);

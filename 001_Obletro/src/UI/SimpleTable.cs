@@ -19,12 +19,12 @@ namespace Obletro.UI
             simpleRow.gameObject.SetActive(false);
         }
 
-        public void Setup(string[] headers)
+        public void Setup(params string[] headers)
         {
             simpleHeaderRow.Setup(headers);
         }
 
-        public SimpleRow AddRow(string[] values)
+        public SimpleRow AddRow(params string[] values)
         {
             SimpleRow row = Instantiate(simpleRow, transform);
             row.gameObject.SetActive(true);

@@ -9,7 +9,7 @@ namespace Obletro.Utilities
         /// Stereo tags are stripped before checking for _eac, so both title_eac and title_eac_lr
         /// count as equiangular. Anything else falls back to equirectangular.
         /// </summary>
-        public static Projection GetProjection(string name)
+        public static Projection GetProjection(this string name)
         {
             var rawName = name.Replace("_lr", "").Replace("_tb", "");
 
@@ -25,7 +25,7 @@ namespace Obletro.Utilities
         /// Only the end of the name is checked, so a stereo tag must be the last suffix, as
         /// GetSuffix puts it.
         /// </summary>
-        public static StereoPacking GetStereoPacking(string name)
+        public static StereoPacking GetStereoPacking(this string name)
         {
             if (name.EndsWith("_lr"))
             {
@@ -44,12 +44,12 @@ namespace Obletro.Utilities
         /// This removes every occurrence, including ones in the middle of a title. For example,
         /// my_tbone_eac becomes myone.
         /// </summary>
-        public static string RemoveSuffix(string originalTitle)
+        public static string RemoveSuffix(this string originalTitle)
         {
             return originalTitle.Replace("_eac", "").Replace("_lr", "").Replace("_tb", "");
         }
 
-        public static string AddSuffix(string originalTitle, Projection projection, StereoPacking stereoPacking)
+        public static string AddSuffix(this string originalTitle, Projection projection, StereoPacking stereoPacking)
         {
             return originalTitle + GetSuffix(projection, stereoPacking);
         }

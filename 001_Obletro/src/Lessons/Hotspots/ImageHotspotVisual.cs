@@ -1,5 +1,3 @@
-using Obletro.Discipleship.Core;
-
 namespace Obletro.Lessons.Hotspots
 {
     /// <summary>

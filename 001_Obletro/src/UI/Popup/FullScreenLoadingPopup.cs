@@ -1,6 +1,5 @@
 using System;
 using Obletro.DeviceCommunication.Data;
-using Obletro.Enums;
 using TMPro;
 using UnityEngine;
 using Zenject;

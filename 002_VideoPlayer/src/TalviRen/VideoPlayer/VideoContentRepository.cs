@@ -36,9 +36,9 @@ namespace TalviRen.VideoPlayer{
             return videos.Values.SelectMany(v => v).Select(v => v.Path);
         }
 
-        public void SetData(VideoDataHolder data)
+        public void SetData(VideoDataHolder videoDataHolder)
         {
-            videoData = data;
+            videoData = videoDataHolder;
 
             if (!Permission.HasUserAuthorizedPermission("android.permission.READ_EXTERNAL_STORAGE"))
             {

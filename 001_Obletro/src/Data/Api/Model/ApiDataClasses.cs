@@ -2,7 +2,6 @@
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using System = global::System;
 using Newtonsoft.Json.Linq;
 
 namespace Obletro.Data.Api.Model

@@ -1,0 +1,8 @@
+namespace TalviRen.VideoPlayer
+{
+    public enum ContentType
+    {
+        Video,
+        Image
+    }
+}
