@@ -11,6 +11,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => RemoveDelegate(call);
         public void Invoke()
         {
+            InvokePersistent();
             foreach (var call in PrepareInvoke<UnityAction>()) call();
         }
     }
@@ -22,6 +23,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0)
         {
+            InvokePersistent(arg0);
             foreach (var call in PrepareInvoke<UnityAction<T0>>()) call(arg0);
         }
     }
@@ -33,6 +35,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1)
         {
+            InvokePersistent(arg0, arg1);
             foreach (var call in PrepareInvoke<UnityAction<T0, T1>>()) call(arg0, arg1);
         }
     }
@@ -44,6 +47,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
+            InvokePersistent(arg0, arg1, arg2);
             foreach (var call in PrepareInvoke<UnityAction<T0, T1, T2>>()) call(arg0, arg1, arg2);
         }
     }

@@ -1,8 +1,9 @@
 // Stand-in for UnityEngine.Events.UnityEventBase (Unity engine): the runtime listener list of a UnityEvent.
 // Invoke runs over a copy; a listener whose target is a destroyed UnityEngine.Object is skipped, as in Unity.
-// Exceptions from listeners reach the caller. Runtime listeners are not serialized (a clone starts without them).
+// Exceptions from listeners reach the caller. Inspector-wired (persistent) listeners run first. Runtime listeners are not serialized (a clone starts without them).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Events
 {
@@ -10,6 +11,31 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         [NonSerialized] private List<Delegate> m_Calls;
+
+        // Listeners wired in the inspector: serialized, so a clone keeps them, pointing at its own objects.
+        [Serializable]
+        public class PersistentCall
+        {
+            public Object target;
+            public string methodName;
+        }
+
+        [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        /// <summary>Stand-in for the inspector's wiring of a method to this event.</summary>
+        public void AddPersistentListener(Object target, string methodName) =>
+            m_PersistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
+
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (var call in m_PersistentCalls.ToArray())
+            {
+                if (call.target == null) continue;
+                var method = call.target.GetType().GetMethod(call.methodName,
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                method.Invoke(call.target, args.Take(method.GetParameters().Length).ToArray());
+            }
+        }
 
         private List<Delegate> Calls => m_Calls ??= new List<Delegate>();
 

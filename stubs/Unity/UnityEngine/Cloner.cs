@@ -91,7 +91,7 @@ namespace UnityEngine
         {
             var list = new List<FieldInfo>();
             for (var t = ty; t != null && t != typeof(object) && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component)
-                 && t != typeof(Object) && t != typeof(ScriptableObject) && t != typeof(UnityEventBase); t = t.BaseType)
+                 && t != typeof(Object) && t != typeof(ScriptableObject); t = t.BaseType)
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
