@@ -17,7 +17,9 @@ if [ -d stubs/ContentServer ]; then
   until curl -s "${OBLETRO_API_URL}" >/dev/null; do sleep 0.5; done
 fi
 if [ -d stubs/Headset ]; then
-  dotnet stubs/Headset/bin/Debug/net10.0/Headset.dll --count 3 >/tmp/obletro-headsets.log 2>&1 &
+  # Headset console commands go through this pipe (echo 'drop 1' > /tmp/obletro-headsets.in); OBLETRO_HEADSETS sets its arguments.
+  rm -f /tmp/obletro-headsets.in && mkfifo /tmp/obletro-headsets.in
+  dotnet stubs/Headset/bin/Debug/net10.0/Headset.dll ${OBLETRO_HEADSETS:---count 3} <>/tmp/obletro-headsets.in >/tmp/obletro-headsets.log 2>&1 &
   pids+=($!)
 fi
 dotnet host/bin/Debug/net10.0/Host.dll

@@ -73,7 +73,11 @@ namespace Obletro.Host
             Add<TBEAudioPlayer>(media.transform, "TBEAudioPlayer").gameObject.AddComponent<SpatDecoderFile>();
             var spheres = Add<MediaSphereController>(media.transform, "MediaSphere");
             foreach (var name in new[] { "sphereRegularVideo", "sphereRegularImage", "sphereEAC_MonoVideo", "sphereEAC_StereoVideo", "sphere2d" })
-                Child(spheres.transform, name).gameObject.AddComponent<MeshFilter>().gameObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("AVProVideo/Unlit"));
+            {
+                var sphere = Child(spheres.transform, name).gameObject.AddComponent<MeshFilter>().gameObject.AddComponent<MeshRenderer>();
+                sphere.sharedMaterial = new Material(Shader.Find("AVProVideo/Unlit"));
+                Set(spheres, name, sphere);
+            }
             Add<ImageDownloader>(player.transform, "ImageDownloader");
             var hotspots = Add<HotspotViewContainer>(root, "HotspotViewContainer");
 
@@ -150,6 +154,10 @@ namespace Obletro.Host
             Get<TMPro.TMP_InputField>(upload, "titleInput").characterLimit = 50;
             Get<SimpleRow>(pages[1].GetComponent<DiscoveredDevicesList>(), "simpleTable", "simpleRow").gameObject.AddComponent<Button>();
             Fill(Add<DeviceActions>(Get<SimpleRow>(pages[1].GetComponent<StudentsList>(), "simpleTable", "simpleRow").transform, "DeviceActions"), 0);
+            var startLessons = pages[5].GetComponent<StartLessonsPage>();
+            Get<Component>(startLessons, "groupViewTable").transform.SetParent(Get<GameObject>(startLessons, "groupView").transform, false);
+            foreach (var field in new[] { "videoPlayerUI", "lessonViewStudentName" })
+                Get<Component>(startLessons, field).transform.SetParent(Get<GameObject>(startLessons, "lessonView").transform, false);
             foreach (var ui in root.GetComponentsInChildren<VideoPlayerUI>(true).Concat(prefabs.GetComponentsInChildren<VideoPlayerUI>(true)))
             {
                 var area = Add<VideoAreaEvents>(ui.transform, "VideoArea");

@@ -108,7 +108,8 @@ namespace UnityEngine.Video
 
         public void Prepare()
         {
-            if (isPrepared || preparing) return;
+            // Nothing to open: a player without a clip or url stays as it is.
+            if (isPrepared || preparing || (m_Source == VideoSource.Url ? m_Url == "" : m_Clip == null)) return;
             preparing = true;
             int gen = generation;
             EngineLoop.PostNextFrame(() => { if (this != null && gen == generation) FinishPrepare(); });

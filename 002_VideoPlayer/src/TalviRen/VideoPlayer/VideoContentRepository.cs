@@ -17,7 +17,7 @@ namespace TalviRen.VideoPlayer{
 
         private readonly Dictionary<string, List<VideoContent>> videos = new Dictionary<string, List<VideoContent>>();
 
-        private List<string> supportingIcons;
+        private List<string> supportingIcons = new List<string>();
         public List<string> SupportingIcons { get { return supportingIcons; } }
 
         private List<DataHolder> pathsToVideos = new List<DataHolder>();
@@ -200,8 +200,7 @@ namespace TalviRen.VideoPlayer{
                     // Names are compared ignoring case, and the first match in format order wins.
                     if (string.Equals(iconName, contentName.ToLower()))
                     {
-                        // This list is created only in GetContentInFolder, so it must have run
-                        // before any match.
+                        // GetContentInFolder starts a new list for each folder it scans.
                         supportingIcons.Add(iconName);
                         return s;
                     }
