@@ -169,7 +169,7 @@ namespace Obletro.Tests
             PlayerPrefs.SetInt(PlaybackOptions.Loop.Value, 1);
             rig.Player.Resume();
             Frames(40);
-            Assert.Equal((1, 2, 0f), (pauses, loads, rig.Player.CurrentTime));
+            Assert.Equal((1, 2, true), (pauses, loads, rig.Player.IsPlaying && rig.Player.CurrentTime < 0.5f));
 
             PlayerPrefs.SetInt(PlaybackOptions.HeadsetMount.Value, 1);
             rig.Player.Resume();

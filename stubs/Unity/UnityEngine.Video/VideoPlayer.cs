@@ -109,7 +109,7 @@ namespace UnityEngine.Video
         public void Prepare()
         {
             // Nothing to open: a player without a clip or url stays as it is.
-            if (isPrepared || preparing || (m_Source == VideoSource.Url ? m_Url == "" : m_Clip == null)) return;
+            if (isPrepared || preparing || !HasContent()) return;
             preparing = true;
             int gen = generation;
             EngineLoop.PostNextFrame(() => { if (this != null && gen == generation) FinishPrepare(); });
@@ -137,11 +137,11 @@ namespace UnityEngine.Video
 
         private void Update()
         {
-            if (!isPlaying) return;
+            // Without looping the player holds the last frame and still counts as playing, as Unity's does.
+            if (!isPlaying || (!m_Looping && m_Time >= m_Length)) return;
             m_Time += Time.deltaTime * m_PlaybackSpeed;
             if (m_Time < m_Length) return;
-            if (m_Looping) m_Time = m_Length > 0 ? m_Time % m_Length : 0;
-            else { m_Time = m_Length; isPlaying = false; }
+            m_Time = m_Looping ? (m_Length > 0 ? m_Time % m_Length : 0) : m_Length;
             loopPointReached?.Invoke(this);
         }
 
