@@ -4,6 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export OBLETRO_API_URL=${OBLETRO_API_URL:-http://127.0.0.1:5080/}
+# No browser here: the URL opener stand-in prints what the app opens.
+export PATH="$PWD/stubs/xdg-open:$PATH"
 export UNITY_DATA_PATH=${UNITY_DATA_PATH:-$HOME/.config/unity3d/Obletro-start}
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT

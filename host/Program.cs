@@ -23,6 +23,7 @@ namespace Obletro.Host
                     break;
                 Frames.Step();
             }
+            Application.Quit();
             EngineLoop.Reset();
         }
 

@@ -9,6 +9,7 @@ namespace Obletro.Tests.Support
     /// <summary>
     /// The content server stand-in, started once for the whole run. ApiService reads its base URL once per process,
     /// so every test that reaches ApiService calls Start first.
+    /// Access tokens last 65 s, so the login's refresh timer (due 60 s before expiry) renews them after about 5 s.
     /// </summary>
     public static class ContentServer
     {
@@ -21,7 +22,7 @@ namespace Obletro.Tests.Support
             if (process != null)
                 return;
             var dll = Path.Combine(Repository.Root, "stubs/ContentServer/bin/Debug/net10.0/ContentServer.dll");
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url.TrimEnd('/')}") { RedirectStandardOutput = true, RedirectStandardError = true });
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url.TrimEnd('/')} --AccessTokenSeconds 65") { RedirectStandardOutput = true, RedirectStandardError = true });
             AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
             using var client = new HttpClient();
             for (var i = 0; i < 100; i++)
