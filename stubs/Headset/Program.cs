@@ -3,7 +3,8 @@
 // with one JSON answer a headset, and every 2 s asks the teacher on 127.0.0.1:<teacher-port>; a type=host answer
 // gives the TCP serverPort, and forcedConnection the ids the teacher pulls in (all that --wait headsets follow).
 // Console: slide <id> <slide-guid> <name> | battery <id> <n> | drop <id> | connect <id> | list | quit
-// (<id> is the number or the full id). End of input keeps it running (started in the background).
+// (<id> is the number or the full id). End of input keeps it running (started in the background). Under ./start.sh it reads
+// commands from the pipe /tmp/obletro-headsets.in (echo 'drop 1' > /tmp/obletro-headsets.in) and takes its arguments from OBLETRO_HEADSETS.
 using System;
 using System.Collections.Generic;
 using System.Linq;

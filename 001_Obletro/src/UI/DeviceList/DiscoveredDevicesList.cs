@@ -54,7 +54,7 @@ namespace Obletro.UI.DeviceList
                     discoveredDevice.AssignedStudentName,
                     discoveredDevice.AssignedTeacherName
                 })
-                    .GetComponentInChildren<Button>()
+                    .GetComponentInChildren<Button>(true)
                     .onClick
                     .AddListener(() => studentDevicesController.ForceConnectDevice(discoveredDevice.Id));
             }
