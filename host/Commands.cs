@@ -42,11 +42,14 @@ namespace Obletro.Host
                     case "click":
                         Click(Find(words[1]).gameObject, new Vector2(Number(words[2]), Number(words[3])));
                         break;
+                    case "drag":
+                        Drag(Find(words[1]).gameObject, new Vector2(Number(words[2]), Number(words[3])), new Vector2(Number(words[4]), Number(words[5])));
+                        break;
                     case "show":
                         output.Write(Show(words.Length > 1 ? words[1] : null));
                         break;
                     default:
-                        output.WriteLine($"unknown command '{words[0]}' (call, set, click, show, wait, quit)");
+                        output.WriteLine($"unknown command '{words[0]}' (call, set, click, drag, show, wait, quit)");
                         break;
                 }
             }
@@ -154,6 +157,21 @@ namespace Obletro.Host
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+        }
+
+        /// <summary>Pointer down at one screen point, moves over half a second of frames to the other, then up: a mouse drag.</summary>
+        static void Drag(GameObject target, Vector2 from, Vector2 to)
+        {
+            var data = new PointerEventData(EventSystem.current) { position = from, pressPosition = from, button = PointerEventData.InputButton.Left };
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
+            for (var i = 1; i <= 10; i++)
+            {
+                Frames.Run(0.05f);
+                data.position = Vector2.Lerp(from, to, i / 10f);
+                ExecuteEvents.Execute(target, data, ExecuteEvents.pointerMoveHandler);
+                ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
+            }
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
         }
 
         /// <summary>The active UI as text: object names with texts, input values, toggles, dropdowns and interactable state.</summary>

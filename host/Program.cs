@@ -16,7 +16,7 @@ namespace Obletro.Host
             Console.SetIn(lines);
             EngineLoop.Install();
             SceneBuilder.Load();
-            Console.WriteLine("Scene loaded. Commands: call, set, click, show, wait, quit.");
+            Console.WriteLine("Scene loaded. Commands: call, set, click, drag, show, wait, quit.");
             while (true)
             {
                 if (lines.TryTake(out var line) && (line == null || !Commands.Execute(line, Console.Out)))

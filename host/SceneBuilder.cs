@@ -152,9 +152,16 @@ namespace Obletro.Host
             foreach (var component in root.GetComponentsInChildren<MonoBehaviour>(true).Concat(prefabs.GetComponentsInChildren<MonoBehaviour>(true)).ToArray())
                 Fill(component, 0);
             Get<TMPro.TMP_InputField>(upload, "titleInput").characterLimit = 50;
+            // The upload and edit popups' dropdowns list the projections and stereo packings in the order their handlers map them.
+            foreach (var popup in new Component[] { upload, Get<EditVideoPopup>(installer, "editVideoPopup") })
+            {
+                Get<TMPro.TMP_Dropdown>(popup, "projectionDrowdown").AddOptions(new[] { "Equirectangular", "Equi-Angular Cubemap" }.ToList());
+                Get<TMPro.TMP_Dropdown>(popup, "stereoPackingDropdown").AddOptions(new[] { "Mono", "Stereo boven/onder", "Stereo links/rechts" }.ToList());
+            }
             Get<SimpleRow>(pages[1].GetComponent<DiscoveredDevicesList>(), "simpleTable", "simpleRow").gameObject.AddComponent<Button>();
             Fill(Add<DeviceActions>(Get<SimpleRow>(pages[1].GetComponent<StudentsList>(), "simpleTable", "simpleRow").transform, "DeviceActions"), 0);
             var startLessons = pages[5].GetComponent<StartLessonsPage>();
+            Get<Transform>(startLessons, "groupParent").SetParent(Get<GameObject>(startLessons, "groupOverview").transform, false);
             Get<Component>(startLessons, "groupViewTable").transform.SetParent(Get<GameObject>(startLessons, "groupView").transform, false);
             foreach (var field in new[] { "videoPlayerUI", "lessonViewStudentName" })
                 Get<Component>(startLessons, field).transform.SetParent(Get<GameObject>(startLessons, "lessonView").transform, false);
@@ -168,6 +175,13 @@ namespace Obletro.Host
                 foreach (var e in new[] { "Down", "Move", "Up" })
                     Get<UnityEngine.Events.UnityEventBase>(area, "pointer" + e).AddPersistentListener(ui, "OnPointer" + e);
             }
+            // Lesson editor: a slide card's video dropdown calls OnVideoSelected; the hotspot editor opens on its simple details,
+            // the advanced ones' pause/resume dropdown lists its three choices.
+            var slideCard = Get<Component>(sections[2], "slidePrefab");
+            Get<TMPro.TMP_Dropdown>(slideCard, "videoDropdown").onValueChanged.AddPersistentListener(slideCard, "OnVideoSelected");
+            var advanced = Get<Component>(pages[3].GetComponent<HotspotEditUI>(), "AdvancedHotspotDetails");
+            advanced.gameObject.SetActive(false);
+            Get<TMPro.TMP_Dropdown>(advanced, "pauseResumeDropdown").AddOptions(new[] { "Geen", "Pauzeer video", "Hervat video" }.ToList());
 
             var context = Add<SceneContext>(root, "SceneContext");
             context.Installers.Add(installer);

@@ -205,6 +205,7 @@ namespace UnityEngine
             foreach (var so in ScriptableObject.s_Live.ToArray()) so.m_Destroyed = true;
             ScriptableObject.s_Live.Clear();
             s_LastFrameReal = -1;
+            s_Context = null;
             Application.ResetForTests();
         }
 
@@ -215,7 +216,8 @@ namespace UnityEngine
 
         sealed class MainThreadContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => EngineLoop.Post(() => d(state));
+            // A continuation of a session that Reset ended is dropped, as nothing runs after the player stops.
+            public override void Post(SendOrPostCallback d, object state) { if (this == s_Context) EngineLoop.Post(() => d(state)); }
             public override void Send(SendOrPostCallback d, object state)
             {
                 if (IsMainThread) { d(state); return; }
