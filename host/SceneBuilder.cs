@@ -175,11 +175,16 @@ namespace Obletro.Host
                 foreach (var e in new[] { "Down", "Move", "Up" })
                     Get<UnityEngine.Events.UnityEventBase>(area, "pointer" + e).AddPersistentListener(ui, "OnPointer" + e);
             }
-            // Lesson editor: a slide card's video dropdown calls OnVideoSelected; the hotspot editor opens on its simple details,
-            // the advanced ones' pause/resume dropdown lists its three choices.
+            // Lesson editor: a slide card's video dropdown calls OnVideoSelected. The hotspot editor's editing container (hidden
+            // for a slide without video) holds the player, the list and the details; it opens on the simple details, and the
+            // advanced ones' pause/resume dropdown lists its three choices.
             var slideCard = Get<Component>(sections[2], "slidePrefab");
             Get<TMPro.TMP_Dropdown>(slideCard, "videoDropdown").onValueChanged.AddPersistentListener(slideCard, "OnVideoSelected");
-            var advanced = Get<Component>(pages[3].GetComponent<HotspotEditUI>(), "AdvancedHotspotDetails");
+            var hotspotEdit = pages[3].GetComponent<HotspotEditUI>();
+            var (editor, details) = (Get<GameObject>(hotspotEdit, "editingContainer").transform, Get<Component>(hotspotEdit, "container").transform);
+            foreach (var field in new[] { "videoPlayerUI", "hotspotContainer", "slideToggle", "container", "simpleHotspotDetails", "AdvancedHotspotDetails" })
+                Get<Component>(hotspotEdit, field).transform.SetParent(field.EndsWith("Details") ? details : editor, false);
+            var advanced = Get<Component>(hotspotEdit, "AdvancedHotspotDetails");
             advanced.gameObject.SetActive(false);
             Get<TMPro.TMP_Dropdown>(advanced, "pauseResumeDropdown").AddOptions(new[] { "Geen", "Pauzeer video", "Hervat video" }.ToList());
 

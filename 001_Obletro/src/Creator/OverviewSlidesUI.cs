@@ -86,16 +86,13 @@ namespace Obletro.Creator
             addSlideButton.SetAsLastSibling();
         }
 
-        private void Start()
-        {
-            UpdateSlides();
-        }
-
         private void OnEnable()
         {
-            // Subscribing in OnEnable/OnDisable stops a hidden panel from rebuilding.
+            // Subscribing in OnEnable/OnDisable stops a hidden panel from rebuilding, so it
+            // rebuilds each time it is shown.
             editLessonService.SlidesChanged += UpdateSlides;
             editLessonService.VideoListChanged += UpdateSlides;
+            UpdateSlides();
         }
 
         private void OnDisable()

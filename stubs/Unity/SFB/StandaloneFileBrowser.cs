@@ -21,12 +21,11 @@ namespace SFB
 
     public class StandaloneFileBrowser
     {
-        // Returns the chosen file (an existing one matching the filters), or an empty array on Cancel.
+        // Returns the typed file (one matching the filters; the program checks that it exists), or an empty array on Cancel.
         public static string[] OpenFilePanel(string title, string directory, ExtensionFilter[] extensions, bool multiselect)
         {
             var path = Ask("Open file", title, directory, extensions);
             if (path == null) return new string[0];
-            if (!File.Exists(path)) return Cancel("no such file: " + path);
             var allowed = (extensions ?? new ExtensionFilter[0]).SelectMany(f => f.Extensions ?? new string[0]).ToList();
             var ext = Path.GetExtension(path).TrimStart('.');
             if (allowed.Count > 0 && !allowed.Contains("*") && !allowed.Any(a => string.Equals(a, ext, StringComparison.OrdinalIgnoreCase)))

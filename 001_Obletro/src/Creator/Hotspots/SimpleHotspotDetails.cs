@@ -265,6 +265,7 @@ namespace Obletro.Creator.Hotspots
                 // "02:05" gives 2 * 60 + 5 = 125 seconds.
                 var newTimeValue = float.Parse(newTime.Split(":")[0]) * 60 + float.Parse(newTime.Split(":")[1]);
                 editingHotspot.TimeStart = newTimeValue;
+                HotspotChanged?.Invoke();
             }
             else
             {
