@@ -40,17 +40,8 @@ namespace Zenject
             return this;
         }
 
-        public ConcreteBinderGeneric<TContract> UnderTransform(Transform parent)
-        {
-            binding.Parent = parent;
-            return this;
-        }
-
         public ConcreteBinderGeneric<TContract> AsSingle() { binding.Single = true; return this; }
-        public ConcreteBinderGeneric<TContract> AsCached() { binding.Single = true; return this; }
-        public ConcreteBinderGeneric<TContract> AsTransient() { binding.Single = false; return this; }
         public ConcreteBinderGeneric<TContract> NonLazy() { binding.NonLazy = true; return this; }
-        public ConcreteBinderGeneric<TContract> Lazy() { binding.NonLazy = false; return this; }
     }
 
     public class FactoryToChoiceBinder<TContract>
@@ -59,21 +50,9 @@ namespace Zenject
 
         internal FactoryToChoiceBinder(Binding product) { this.product = product; }
 
-        public FactoryToChoiceBinder<TContract> FromNew()
-        {
-            product.Kind = BindKind.New;
-            return this;
-        }
-
         public FactoryToChoiceBinder<TContract> FromComponentInNewPrefab(Object prefab)
         {
             product.SetPrefab(prefab);
-            return this;
-        }
-
-        public FactoryToChoiceBinder<TContract> UnderTransform(Transform parent)
-        {
-            product.Parent = parent;
             return this;
         }
     }
