@@ -5,33 +5,17 @@ using Newtonsoft.Json;
 namespace Obletro.Data.Api.Model
 {
     /// <summary>
-    /// One page of videos, from GET content/video-file/. A null results list becomes an empty one, so a
-    /// fallback page iterates like a real one.
+    /// One page of videos, from GET content/video-file/.
     /// </summary>
     [DataContract(Name = "inline_response_200_6")]
-    public class InlineResponse2006
+    public class InlineResponse2006 : PageResponse<VideoFileListResponse>
     {
         [JsonConstructor]
         protected InlineResponse2006() { }
 
         public InlineResponse2006(long count, long pageCount, long currentPage, long pageSize, List<VideoFileListResponse> results)
+            : base(count, pageCount, currentPage, pageSize, results)
         {
-            Count = count;
-            PageCount = pageCount;
-            CurrentPage = currentPage;
-            PageSize = pageSize;
-            Results = results ?? new List<VideoFileListResponse>();
         }
-
-        [DataMember(Name = "count", EmitDefaultValue = false)]
-        public long Count { get; set; }
-        [DataMember(Name = "page_count", EmitDefaultValue = false)]
-        public long PageCount { get; set; }
-        [DataMember(Name = "current_page", EmitDefaultValue = false)]
-        public long CurrentPage { get; set; }
-        [DataMember(Name = "page_size", EmitDefaultValue = false)]
-        public long PageSize { get; set; }
-        [DataMember(Name = "results", EmitDefaultValue = false)]
-        public List<VideoFileListResponse> Results { get; set; } = new List<VideoFileListResponse>();
     }
 }

@@ -5,33 +5,17 @@ using Newtonsoft.Json;
 namespace Obletro.Data.Api.Model
 {
     /// <summary>
-    /// One page of users, from GET users/?search=. A null results list becomes an empty one, so a
-    /// fallback page iterates like a real one.
+    /// One page of users, from GET users/?search=.
     /// </summary>
     [DataContract(Name = "inline_response_200_9")]
-    public class InlineResponse2009
+    public class InlineResponse2009 : PageResponse<UserListResponse>
     {
         [JsonConstructor]
         protected InlineResponse2009() { }
 
         public InlineResponse2009(long count, long pageCount, long currentPage, long pageSize, List<UserListResponse> results)
+            : base(count, pageCount, currentPage, pageSize, results)
         {
-            Count = count;
-            PageCount = pageCount;
-            CurrentPage = currentPage;
-            PageSize = pageSize;
-            Results = results ?? new List<UserListResponse>();
         }
-
-        [DataMember(Name = "count", EmitDefaultValue = false)]
-        public long Count { get; set; }
-        [DataMember(Name = "page_count", EmitDefaultValue = false)]
-        public long PageCount { get; set; }
-        [DataMember(Name = "current_page", EmitDefaultValue = false)]
-        public long CurrentPage { get; set; }
-        [DataMember(Name = "page_size", EmitDefaultValue = false)]
-        public long PageSize { get; set; }
-        [DataMember(Name = "results", EmitDefaultValue = false)]
-        public List<UserListResponse> Results { get; set; } = new List<UserListResponse>();
     }
 }
