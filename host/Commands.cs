@@ -145,7 +145,9 @@ namespace Obletro.Host
                 return text;
             if (type.IsEnum)
                 return Enum.Parse(type, text, true);
-            if (typeof(Component).IsAssignableFrom(type))
+            if (text == "null" && !type.IsValueType)
+                return null;
+            if (typeof(Component).IsAssignableFrom(type) || type.IsInterface)
                 return Find(text);
             return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
@@ -205,6 +207,19 @@ namespace Obletro.Host
                         break;
                     case Slider slider:
                         parts.Add($"slider {slider.value:0.##}/{slider.maxValue:0.##}");
+                        break;
+                    case CanvasGroup group:
+                        parts.Add($"alpha {group.alpha:0.##}");
+                        break;
+                    case UnityEngine.Video.VideoPlayer video when !string.IsNullOrEmpty(video.url):
+                        parts.Add($"video \"{Path.GetFileName(video.url)}\" {(video.isPlaying ? "playing" : video.isPrepared ? "paused" : "stopped")} {video.time:0.##}/{video.length:0.##} s");
+                        break;
+                    case TBE.SpatDecoderFile audio when !string.IsNullOrEmpty(audio.file):
+                        parts.Add($"audio \"{Path.GetFileName(audio.file)}\" {audio.getPlayState()} {audio.getElapsedTimeInMs():0} ms");
+                        break;
+                    case Renderer renderer when renderer.sharedMaterial != null:
+                        var image = renderer.sharedMaterial.mainTexture;
+                        parts.Add($"[{string.Join(",", renderer.sharedMaterial.shaderKeywords)}] texture {(image == null ? "none" : $"{image.GetType().Name} {image.width}x{image.height}")}");
                         break;
                     case TMP_Text label when !string.IsNullOrEmpty(label.text):
                         parts.Add($"\"{label.text}\"");

@@ -9,13 +9,16 @@ namespace Obletro.Host
 {
     public static class Program
     {
-        public static void Main()
+        public static void Main() => Run(() => SceneBuilder.Load());
+
+        /// <summary>Loads a scene, then runs frames and, between them, the console commands until quit or end of input.</summary>
+        public static void Run(Action loadScene)
         {
             var lines = new LineQueue(Console.In);
             // A file dialog opened by a command reads the next line itself, from the same queue.
             Console.SetIn(lines);
             EngineLoop.Install();
-            SceneBuilder.Load();
+            loadScene();
             Console.WriteLine("Scene loaded. Commands: call, set, click, drag, show, wait, quit.");
             while (true)
             {

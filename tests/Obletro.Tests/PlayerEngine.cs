@@ -8,6 +8,7 @@ using TalviRen.VideoPlayer;
 using TBE;
 using UnityEngine;
 using Xunit;
+using Obletro.Examples.Player;
 
 namespace Obletro.Tests
 {
@@ -86,38 +87,19 @@ namespace Obletro.Tests
         protected sealed class Rig
         {
             public VRVideoPlayer Player;
-            public UnityMediaPlayer Media;
-            public UnityEngine.Video.VideoPlayer Video;
-            public SpatDecoderFile Decoder;
-            public MediaSphereController Spheres;
+            public UnityMediaPlayer Media => Player.GetComponentInChildren<UnityMediaPlayer>();
+            public UnityEngine.Video.VideoPlayer Video => Player.GetComponentInChildren<UnityEngine.Video.VideoPlayer>();
+            public SpatDecoderFile Decoder => Player.GetComponentInChildren<SpatDecoderFile>();
+            public MediaSphereController Spheres => Player.GetComponentInChildren<MediaSphereController>();
             public MeshRenderer Shown => Spheres.GetComponentsInChildren<MeshRenderer>().SingleOrDefault();
         }
 
-        /// <summary>VRVideoPlayer over UnityMediaPlayer (VideoPlayer, AudioSource, TBE decoder, five spheres) and ImageDownloader.</summary>
+        /// <summary>The example's player rig, configured while inactive, then activated for one frame.</summary>
         protected static Rig BuildPlayer(Action<VRVideoPlayer> configure = null)
         {
-            var root = new GameObject("VideoPlayer");
-            root.SetActive(false);
-            var rig = new Rig { Player = root.AddComponent<VRVideoPlayer>() };
-            rig.Player.supportedVideoFormats = new[] { "mp4" };
-            rig.Player.supportedImageFormats = new[] { "png" };
-            rig.Player.supportedAudioFormats = new[] { "tbe" };
-            rig.Media = Child(root, "UnityMediaPlayer").AddComponent<UnityMediaPlayer>();
-            rig.Video = Child(rig.Media.gameObject, "Video").AddComponent<UnityEngine.Video.VideoPlayer>();
-            Set(rig.Media, "videoPlayer", rig.Video);
-            Set(rig.Media, "audioSource", Child(rig.Media.gameObject, "Audio").AddComponent<AudioSource>());
-            rig.Decoder = Child(rig.Media.gameObject, "TBEAudioPlayer").AddComponent<SpatDecoderFile>();
-            rig.Decoder.gameObject.AddComponent<TBEAudioPlayer>();
-            rig.Spheres = Child(rig.Media.gameObject, "Spheres").AddComponent<MediaSphereController>();
-            foreach (var name in new[] { "sphereRegularVideo", "sphereRegularImage", "sphereEAC_MonoVideo", "sphereEAC_StereoVideo", "sphere2d" })
-            {
-                var sphere = Child(rig.Spheres.gameObject, name).AddComponent<MeshRenderer>();
-                sphere.sharedMaterial = new Material(Shader.Find("AVProVideo/Unlit"));
-                Set(rig.Spheres, name, sphere);
-            }
-            Child(root, "ImageDownloader").AddComponent<ImageDownloader>();
+            var rig = new Rig { Player = PlayerScene.BuildRig() };
             configure?.Invoke(rig.Player);
-            root.SetActive(true);
+            rig.Player.gameObject.SetActive(true);
             Frames(1);
             return rig;
         }

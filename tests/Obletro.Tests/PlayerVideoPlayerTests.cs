@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Xunit;
+using Obletro.Examples.Player;
 
 namespace Obletro.Tests
 {
@@ -37,27 +38,17 @@ namespace Obletro.Tests
         {
             var videos = Path.Combine(Application.persistentDataPath, "VRVideos");
             var (clip, icon, audio) = (Mp4(videos + "/Anatomy/heart.mp4", 1), Png(videos + "/Anatomy/heart_icon.png", 2, 2), Write(videos + "/Anatomy/heart.tbe", new byte[8]));
-            var holder = ScriptableObject.CreateInstance<VideoDataHolder>();
-            foreach (var (folder, key) in new[] { ("Anatomy", "A"), ("Empty", "E") })
-            {
-                (holder.nameOfNewFolder, holder.key) = (folder, key);
-                holder.AddPath();
-            }
-            var log = new GameObject("LogScreen").AddComponent<LogScreen>();
-            var logText = Child(log.gameObject, "Text").AddComponent<Text>();
 
-            var rig = BuildPlayer(p =>
-            {
-                p.videoSource = VRVideoPlayer.VideoSource.ExternalFolder;
-                Set(p, "videoDataHolder", holder);
-            });
+            PlayerScene.Build(new[] { "Anatomy=A", "Empty=E" });
+            Frames(1);
+            var repository = VRVideoPlayer.Instance.videoContentRepository;
 
-            Assert.True(rig.Player.videoContentRepository.TryGet("A", out IEnumerable<VideoContent> found));
+            Assert.True(repository.TryGet("A", out IEnumerable<VideoContent> found));
             var video = Assert.Single(found);
             Assert.Equal(("heart", clip, icon, audio), (video.Name, video.Path, video.IconPath, video.TBE_AudioPath));
-            Assert.True(rig.Player.videoContentRepository.TryGet("E", out found));
+            Assert.True(repository.TryGet("E", out found));
             Assert.Empty(found);
-            Assert.Equal(videos, logText.text);
+            Assert.Equal(videos, Object.FindObjectOfType<LogScreen>().GetComponentInChildren<Text>().text);
         }
 
         [Fact]
