@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
@@ -10,44 +9,15 @@ namespace Obletro.Data.Api.Model
     /// </summary>
     [JsonConverter(typeof(ContentBodyJsonConverter))]
     [DataContract(Name = "content_body")]
-    public class ContentBody : AbstractOpenAPISchema
+    public class ContentBody : Video360CreateBodySchema
     {
-        private object actualInstance;
-
-        public ContentBody(Video360CreateBody actualInstance)
+        public ContentBody(Video360CreateBody actualInstance) : base(actualInstance)
         {
-            IsNullable = false;
-            SchemaType = "oneOf";
-            ActualInstance = actualInstance;
-        }
-
-        public override object ActualInstance
-        {
-            get => actualInstance;
-            set
-            {
-                if (!(value is Video360CreateBody))
-                {
-                    throw new ArgumentException("Invalid instance found. Must be the following types: Video360CreateBody");
-                }
-
-                actualInstance = value;
-            }
-        }
-
-        public override string ToJson()
-        {
-            return JsonConvert.SerializeObject(ActualInstance, SerializerSettings);
         }
 
         public static ContentBody FromJson(string jsonString)
         {
-            if (string.IsNullOrEmpty(jsonString))
-            {
-                return null;
-            }
-
-            return new ContentBody(JsonConvert.DeserializeObject<Video360CreateBody>(jsonString, SerializerSettings));
+            return string.IsNullOrEmpty(jsonString) ? null : new ContentBody(Parse(jsonString));
         }
     }
 }

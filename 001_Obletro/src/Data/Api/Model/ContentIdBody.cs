@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 
@@ -10,44 +9,15 @@ namespace Obletro.Data.Api.Model
     /// </summary>
     [JsonConverter(typeof(ContentIdBodyJsonConverter))]
     [DataContract(Name = "content_id_body")]
-    public class ContentIdBody : AbstractOpenAPISchema
+    public class ContentIdBody : Video360CreateBodySchema
     {
-        private object actualInstance;
-
-        public ContentIdBody(Video360CreateBody actualInstance)
+        public ContentIdBody(Video360CreateBody actualInstance) : base(actualInstance)
         {
-            IsNullable = false;
-            SchemaType = "oneOf";
-            ActualInstance = actualInstance;
-        }
-
-        public override object ActualInstance
-        {
-            get => actualInstance;
-            set
-            {
-                if (!(value is Video360CreateBody))
-                {
-                    throw new ArgumentException("Invalid instance found. Must be the following types: Video360CreateBody");
-                }
-
-                actualInstance = value;
-            }
-        }
-
-        public override string ToJson()
-        {
-            return JsonConvert.SerializeObject(ActualInstance, SerializerSettings);
         }
 
         public static ContentIdBody FromJson(string jsonString)
         {
-            if (string.IsNullOrEmpty(jsonString))
-            {
-                return null;
-            }
-
-            return new ContentIdBody(JsonConvert.DeserializeObject<Video360CreateBody>(jsonString, SerializerSettings));
+            return string.IsNullOrEmpty(jsonString) ? null : new ContentIdBody(Parse(jsonString));
         }
     }
 }
