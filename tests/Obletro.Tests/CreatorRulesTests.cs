@@ -86,6 +86,10 @@ public class CreatorRulesTests
             }, 4);
         }
         Assert.Equal(("00:00", "01:15", "-30", "1000"), (Input(s, "timeInput"), Input(s, "endTime"), Input(s, "positionX"), Input(s, "scale")));
+        // The top of the vertical range is shown again as 180, so committing the shown value keeps it.
+        s.Do("set AdvancedHotspotDetails.positionY 180", "call HotspotListItem.OnClickSelect");
+        s.Do("set AdvancedHotspotDetails.positionY " + Input(s, "positionY"));
+        Assert.Equal(("180", 90f), (Input(s, "positionY"), h.PositionY));
     }
 
     [Fact]

@@ -50,9 +50,9 @@ namespace Obletro.Creator.Hotspots
 
             endTime.text = SecondsToString(hotspot.TimeEnd);
             positionX.text = hotspot.PositionX.ToString();
-            // Stored PositionY runs from -90 to 90 and is shown as 0 to 180. The modulo wraps a
-            // stored 90 to a shown 0, while OnPositionYChanged shows the same value as 180.
-            positionY.text = ((hotspot.PositionY + 90f) % 180f).ToString();
+            // Stored PositionY runs from -90 to 90 and is shown as 0 to 180, as OnPositionYChanged
+            // shows it.
+            positionY.text = (hotspot.PositionY + 90f).ToString();
             rotation.text = hotspot.Rotation.ToString();
             scale.text = (hotspot.Scale * 100f).ToString();
             goToTime.text = SecondsToString(0f);
