@@ -93,6 +93,29 @@ public class CreatorRulesTests
     }
 
     [Fact]
+    public void HotspotEditorShowsWhatItCanDrawAndFallsBackToTheFirstSlide()
+    {
+        using var s = new CreatorSession();
+        s.Service.AddVideo(s.Harbour);
+        var kade = s.AddSlide("Kade");
+        s.AddSlide("Hal");
+        // An image hotspot with no image chosen yet and a composite one, which has no view.
+        s.Service.AddHotspot(kade.Id, Vector2.zero, 0).Visual = new ImageHotspotVisual();
+        s.Service.AddHotspot(kade.Id, Vector2.zero, 0).Visual = new CompositeHotspotVisual { HotspotVisuals = new List<IHotspotVisual>() };
+        s.Do("call Navigation.GoToTab 3", "wait 0.1");
+        Assert.Single(Regex.Matches(s.Show("HotspotViewContainer"), "noImageObject"));
+        Assert.Equal("", s.Do("call HotspotListItem[1].OnClickRemove"));
+        Assert.Single(Regex.Matches(s.Show("HotspotEditUI"), "hotspotItemPrefab"));
+
+        // The second slide picked, then removed in the lesson editor: the hotspot editor shows the first.
+        s.Do("set HotspotEditUI.slideDropdown 1", "call Navigation.GoToTab 2");
+        s.Wait(() => s.Show("OverviewSlidesUI").Contains("Hal"), "slide tiles");
+        s.Do("call OverviewSlideUI[1].OnClickRemove", "call ConfirmPopup.OnConfirm", "call Navigation.GoToTab 3");
+        Assert.Matches("(?s)editingContainer.*slideDropdown: dropdown 0 \\[Kade\\]", s.Show("HotspotEditUI"));
+        Assert.All(s.App.Errors, e => Assert.Contains("Composite is missing", e));
+    }
+
+    [Fact]
     public void VideoTitleSuffixesCarryProjectionAndStereoPacking()
     {
         foreach (var projection in Enum.GetValues<Projection>())

@@ -32,7 +32,9 @@ namespace Obletro.HotspotVisualization
             {
                 if (!HotspotShouldBeVisible(time, viewAndHotspot.Hotspot))
                 {
-                    Destroy(viewAndHotspot.View.gameObject);
+                    // A visual type without a view is kept with a null view, so it is not created again.
+                    if (viewAndHotspot.View)
+                        Destroy(viewAndHotspot.View.gameObject);
                     createdHotspotViews.Remove(viewAndHotspot.Hotspot.Id);
                 }
             }
@@ -52,7 +54,8 @@ namespace Obletro.HotspotVisualization
         {
             foreach (ViewAndHotspot hotspotAndView in createdHotspotViews.Values)
             {
-                Destroy(hotspotAndView.View.gameObject);
+                if (hotspotAndView.View)
+                    Destroy(hotspotAndView.View.gameObject);
             }
 
             createdHotspotViews.Clear();

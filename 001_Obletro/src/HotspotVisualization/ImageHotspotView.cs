@@ -22,7 +22,7 @@ namespace Obletro.HotspotVisualization
                 Destroy(texture);
             }
 
-            string path = Path.Combine(EditLessonRepository.GetPictureDirectory(), hotspotVisual.Image);
+            string path = Path.Combine(EditLessonRepository.GetPictureDirectory(), hotspotVisual.Image ?? string.Empty);
 
             if (!File.Exists(path))
             {

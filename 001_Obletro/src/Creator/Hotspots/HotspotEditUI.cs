@@ -55,8 +55,10 @@ namespace Obletro.Creator.Hotspots
         public void UpdateSlides()
         {
             slideDropdown.options = editLessonService.EditingLesson.Slides.Select((s) => new TMP_Dropdown.OptionData(s.Name)).ToList();
-            // SlideSelectChanged is called directly with 0. Setting the options does not fire
-            // onValueChanged, and the current index may already be 0.
+            // The first slide is picked without notify and SlideSelectChanged is called directly
+            // with 0. Setting the options does not fire onValueChanged, and the current index may
+            // already be 0.
+            slideDropdown.SetValueWithoutNotify(0);
             SlideSelectChanged(0);
             UpdateHotspots();
         }
