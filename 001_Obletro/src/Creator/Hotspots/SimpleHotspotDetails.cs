@@ -172,8 +172,8 @@ namespace Obletro.Creator.Hotspots
                 time = 0;
             }
 
-            // Minutes are floored and seconds rounded, e.g. 125.4 gives "02:05"; 59.6 rounds to
-            // "01:00" but shows "00:60".
+            // Rounded to whole seconds first, e.g. 125.4 gives "02:05" and 59.6 gives "01:00".
+            time = Mathf.Round(time);
             return Mathf.FloorToInt(time / 60).ToString("00") + ":" + Mathf.RoundToInt(time % 60).ToString("00");
         }
 
