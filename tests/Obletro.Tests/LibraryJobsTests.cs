@@ -91,6 +91,14 @@ namespace Obletro.Tests
             Assert.Equal((name[..50] + "_eac_lr", VideoFileDetailsBody.VisibilityEnum.Public), (stored.Title, stored.Visibility));
             Settle();
             Assert.Equal(name[..50], Text(Rows("videoContentParent").Single(r => r.ID == stored.Id), "title"));
+
+            // The chosen file is gone by the time Upload is pressed: an error, and the popup closes.
+            var gone = Mp4(Path.Combine(app.DataPath, "weg.mp4"));
+            Console.SetIn(new StringReader(gone + "\n"));
+            app.Do("call LibraryUI.OpenUploadPopup");
+            File.Delete(gone);
+            app.Do("call UploadVideoUI.Upload");
+            Until(() => Object.FindObjectOfType<UploadVideoUI>() == null && app.Do("show ErrorPopup").Contains("video te uploaden"), "failed upload reported");
         }
 
         [Fact]
@@ -202,6 +210,8 @@ namespace Obletro.Tests
             long first = Video("Pre1" + tag), second = Video("Pre2" + tag), other = Video("Pre3" + tag);
             var lesson = Lesson("Pre" + tag, first, second);
             var broken = Lesson("Kapot" + tag);
+            var deleted = Lesson("Verwijderd" + tag);
+            var refused = Video("Pre4" + tag);
             Reload();
             var library = Get<LibraryController>();
 
@@ -232,6 +242,19 @@ namespace Obletro.Tests
             app.Do("call ClearButton.OnClicked");
             Assert.Empty(Directory.GetFiles(cache));
             Assert.Empty(GetPreloadedLessons());
+
+            // A lesson deleted on the server meanwhile: an error, and it is unmarked again.
+            Await(Api.DeleteVideo360Async(deleted));
+            app.Do($"call {Row(deleted)}.PreloadToggleChanged true");
+            Until(() => app.Do("show ErrorPopup").Contains("les details"), "error popup");
+            Assert.DoesNotContain(deleted, GetPreloadedLessons());
+            Assert.False(Rows("contentParent").Single(r => r.ID == deleted).PreloadChecked);
+            app.Do("call ErrorPopup.Close");
+
+            // The server refuses the details request (an expired session): the retry popup is offered.
+            Api.SetBearerToken("verlopen");
+            app.Do($"call {Row(refused)}.PreloadToggleChanged true");
+            Until(() => { Api.SetBearerToken("verlopen"); return app.Do("show ConfirmPopup").Contains("Wil je het opnieuw proberen?"); }, "retry popup after refused details");
         }
 
         ApiService Api => Get<ApiService>();

@@ -174,6 +174,16 @@ namespace Obletro.Library {
 
                 errorPopupFactory.Create("Helaas is het niet gelukt om de video te uploaden. Probeer het later opnieuw.");
             }
+            catch (IOException e) {
+                Debug.LogError(e);
+
+                errorPopupFactory.Create("Helaas is het niet gelukt om de video te uploaden. Probeer het later opnieuw.");
+            }
+            catch (UnauthorizedAccessException e) {
+                Debug.LogError(e);
+
+                errorPopupFactory.Create("De applicatie heeft geen toegang tot het bestandensysteem.");
+            }
         }
 
         public async Task UpdateVideoAsync(long id, string title, bool isPublic)
@@ -283,7 +293,14 @@ namespace Obletro.Library {
         /// OnCacheSynchronizeComplete.
         /// </summary>
         public async void SynchronizeCache() {
-            List<SimpleCachable> requiredCache = await GetRequiredCache();
+            List<SimpleCachable> requiredCache;
+            try {
+                requiredCache = await GetRequiredCache();
+            } catch (WebException e) {
+                Debug.LogError(e);
+                OnCacheSynchronizeComplete(true);
+                return;
+            }
             cacheManager.SynchronizeCache(requiredCache, OnCacheSynchronizeComplete);
         }
 
@@ -292,8 +309,15 @@ namespace Obletro.Library {
 
             PreloadLessonWithoutNotify(id);
             // Videos of a preloaded lesson are stored as forced media, kept apart from videos the
-            // user chose, so undoing the lesson removes only what it added.
-            PlayerPrefsPreloadSelector.AddForcedPreloadedMedia((await libraryRepository.GetLessonDetailsAsync(id)).video_files);
+            // user chose, so undoing the lesson removes only what it added. Without its details the
+            // lesson is unmarked again.
+            try {
+                PlayerPrefsPreloadSelector.AddForcedPreloadedMedia((await libraryRepository.GetLessonDetailsAsync(id)).video_files);
+            } catch (WebException e) {
+                Debug.LogError(e);
+                PlayerPrefsPreloadSelector.RemovePreloadedLesson(id);
+                errorPopupFactory.Create("Helaas is het niet gelukt om de les details te downloaden. Probeer het later opnieuw.");
+            }
 
             PreloadChanged?.Invoke();
         }
@@ -307,8 +331,12 @@ namespace Obletro.Library {
 
             UndoPreloadLessonWithoutNotify(id);
             // The lesson is unmarked and its cached file deleted before the details fetch, so the
-            // undo holds even if that fetch throws.
-            PlayerPrefsPreloadSelector.RemoveForcedPreloadedMedia((await libraryRepository.GetLessonDetailsAsync(id)).video_files);
+            // undo holds even if that fetch fails.
+            try {
+                PlayerPrefsPreloadSelector.RemoveForcedPreloadedMedia((await libraryRepository.GetLessonDetailsAsync(id)).video_files);
+            } catch (WebException e) {
+                Debug.LogError(e);
+            }
             
             PreloadChanged?.Invoke();
         }
