@@ -82,40 +82,47 @@ namespace Obletro.Library
             isLoadingContentFromAPI = true;
             var loading = fullScreenLoadingPopupFactory.Create("Bibliotheek laden...", null);
 
-            // Both requests are awaited one after the other, so the screen shows the loading popup
-            // until both pages have arrived.
-            var allContent = await libraryController.GetContent(currentLessonPage);
-            var allVideos = await libraryController.GetVideos(currentVideoPage);
-
-            // Old rows are removed only after the new data has arrived, so the previous page stays
-            // visible while waiting.
-            DeleteAllContentInstances();
-
-            await FillLessons(allContent.Results);
-            await FillMedia(allVideos.Results);
-
-            // Page changes store the new page and then reload both lists, so changing the lesson
-            // page also refetches the current video page.
-            void NavigateLessonPage(int p)
+            try
             {
-                currentLessonPage = p;
-                LoadContentFromAPI();
-            }
+                // Both requests are awaited one after the other, so the screen shows the loading popup
+                // until both pages have arrived.
+                var allContent = await libraryController.GetContent(currentLessonPage);
+                var allVideos = await libraryController.GetVideos(currentVideoPage);
 
-            void NavigateVideoPage(int p)
+                // Old rows are removed only after the new data has arrived, so the previous page stays
+                // visible while waiting.
+                DeleteAllContentInstances();
+
+                await FillLessons(allContent.Results);
+                await FillMedia(allVideos.Results);
+
+                // Page changes store the new page and then reload both lists, so changing the lesson
+                // page also refetches the current video page.
+                void NavigateLessonPage(int p)
+                {
+                    currentLessonPage = p;
+                    LoadContentFromAPI();
+                }
+
+                void NavigateVideoPage(int p)
+                {
+                    currentVideoPage = p;
+                    LoadContentFromAPI();
+                }
+
+                lessonPagination.CreatePagination(currentLessonPage, (int) allContent.PageCount, NavigateLessonPage);
+                videoPagination.CreatePagination(currentVideoPage, (int) allVideos.PageCount, NavigateVideoPage);
+
+                // Runs after both Fill calls, because it only touches rows that are already in
+                // lessonInstances and mediaInstances.
+                RefreshPreloadStatus();
+            }
+            finally
             {
-                currentVideoPage = p;
-                LoadContentFromAPI();
+                // Also after a failed load, so later reloads are not dropped.
+                loading.Close();
+                isLoadingContentFromAPI = false;
             }
-
-            lessonPagination.CreatePagination(currentLessonPage, (int) allContent.PageCount, NavigateLessonPage);
-            videoPagination.CreatePagination(currentVideoPage, (int) allVideos.PageCount, NavigateVideoPage);
-
-            // Runs after both Fill calls, because it only touches rows that are already in
-            // lessonInstances and mediaInstances.
-            RefreshPreloadStatus();
-            loading.Close();
-            isLoadingContentFromAPI = false;
         }
 
         /// <summary>
@@ -228,12 +235,17 @@ namespace Obletro.Library
         }
 
         /// <summary>
-        /// Subscribed once in Awake and never removed in this class, unlike the LibraryController
-        /// events.
+        /// Subscribed once in Awake and removed in OnDestroy, as the cache manager can outlive this
+        /// screen.
         /// </summary>
         private void Awake()
         {
             cacheManager.CachingStateChanged += SetCacheState;
+        }
+
+        private void OnDestroy()
+        {
+            cacheManager.CachingStateChanged -= SetCacheState;
         }
 
         /// <summary>
