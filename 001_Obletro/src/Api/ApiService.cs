@@ -189,7 +189,7 @@ namespace Obletro.Api
 
         public async Task<InlineResponse2009> FindUsers(string searchTerm)
         {
-            var uri = new Uri(BaseUri, "/users/?search=" + searchTerm);
+            var uri = new Uri(BaseUri, "/users/?search=" + Uri.EscapeDataString(searchTerm));
             return await webRequest.GetRequest<InlineResponse2009>(uri);
         }
 

@@ -47,9 +47,11 @@ namespace Obletro.Library {
             // Names the GameObject after the id so rows can be told apart in the hierarchy.
             gameObject.name = id.ToString();
 
-            // The share button is optional on the prefab; the null-conditional skips it when it is
-            // not assigned.
-            shareButton?.gameObject.SetActive(showShareButton);
+            // The share button is optional on the prefab; Unity's null check skips it when it is not
+            // assigned.
+            if (shareButton != null) {
+                shareButton.gameObject.SetActive(showShareButton);
+            }
         }
 
         public void SetButtonStates(bool canBeRemove, bool canBeEdited) {

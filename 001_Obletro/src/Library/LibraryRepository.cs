@@ -16,8 +16,8 @@ namespace Obletro.Library {
         private readonly ApiService apiService;
 
         /// <summary>
-        /// The detail caches live as long as this instance. Only update and remove clear an entry,
-        /// so other changes made on the server are not seen here.
+        /// The detail caches live as long as this instance. Only update, upload and remove clear an
+        /// entry, so other changes made on the server are not seen here.
         /// </summary>
         private readonly Dictionary<long, ContentDetailsBody> cachedLessonDetails = new Dictionary<long, ContentDetailsBody>();
         private readonly Dictionary<long, VideoFileDetailsBody> cachedVideoDetails = new Dictionary<long, VideoFileDetailsBody>();
@@ -75,7 +75,10 @@ namespace Obletro.Library {
         }
 
         public async Task<InlineResponse2003> UploadLessonAsync(long lessonId, FileInfo fileInfo, Action<float> progressUpdateAction) {
-            return await apiService.UploadLessonAsync(lessonId, fileInfo, progressUpdateAction);
+            var response = await apiService.UploadLessonAsync(lessonId, fileInfo, progressUpdateAction);
+
+            cachedLessonDetails.Remove(lessonId);
+            return response;
         }
 
         public async Task RemoveVideoAsync(long id) {

@@ -57,7 +57,7 @@ namespace Obletro.UI.Popup
             totalFilesToDownload = Mathf.Max(totalFilesToDownload, pendingDownloads);
 
             if (totalFilesToDownload > 1)
-                fileAmount.text = $"{totalFilesToDownload - pendingDownloads + 1}/{totalFilesToDownload}";
+                fileAmount.text = $"{Mathf.Min(totalFilesToDownload - pendingDownloads + 1, totalFilesToDownload)}/{totalFilesToDownload}";
             else
                 fileAmount.text = string.Empty;
             

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Converters;
 
 namespace Obletro.Data.Api.Model
 { 
+    [DataContract]
     public class CopyOf {
                 /// <summary>
                 /// Member names map to the server's JSON keys. With EmitDefaultValue off, an Id of
