@@ -57,6 +57,12 @@ namespace Obletro.Tests
             Assert.Equal(alphas.OrderByDescending(a => a), alphas);
             Assert.Equal(0.2f, group.alpha);
             Assert.False(fade.IsFading);
+
+            // Instance finds the scene's fade screen again once the cached one is destroyed.
+            Assert.Same(fade, FadeScreen.Instance);
+            UnityEngine.Object.DestroyImmediate(fade.gameObject);
+            var next = Fade(AnimationCurve.Linear(0, 0, 1, 1), out _, out _);
+            Assert.Same(next, FadeScreen.Instance);
         }
 
         [Fact]
@@ -78,6 +84,15 @@ namespace Obletro.Tests
             Assert.Equal(0f, group.alpha);
             Assert.False(fade.IsFading || loading.activeSelf);
             Assert.Null(rig.Media.callback);
+
+            // A new fade lets go of the wait object of the fade it replaces.
+            fade.FullFade(null, rig.Media);
+            Frames(5);
+            fade.FadeIn(null);
+            Assert.Null(rig.Media.callback);
+            rig.Player.TryStartVideo("next");
+            Frames(25);
+            Assert.Equal(0f, group.alpha);
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace TalviRen.VideoPlayer
             get
             {
                 //If we have not created an instance of the FadeScreen
-                if ((object)instance == null)
+                if (instance == null)
                 {
                     //Check if there is one in the scene, otherwise create a new one
                     instance = FindObjectOfType<FadeScreen>() ?? AddFadeScreen();
@@ -175,6 +175,11 @@ namespace TalviRen.VideoPlayer
         /// </summary>
         void ConfigureFade(FadeCallback callback, IFadeCallback waitForCallback)
         {
+            if (this.waitForCallback != null)
+            {
+                this.waitForCallback.callback -= OnWaitForCompleted;
+            }
+
             onFadeCompleted = callback;
             this.waitForCallback = waitForCallback;
 
