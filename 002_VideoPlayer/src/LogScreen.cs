@@ -8,9 +8,9 @@ public class LogScreen : MonoBehaviour
     {
         get
         {
-            // Caches the first scene search; the lookup runs again only while no instance is
-            // found.
-            return instance = instance ?? FindObjectOfType<LogScreen>();
+            // Caches the scene search; the lookup runs again while no instance is found or the
+            // cached one was destroyed.
+            return instance = instance != null ? instance : FindObjectOfType<LogScreen>();
         }
     }
 

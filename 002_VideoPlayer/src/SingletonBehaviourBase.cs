@@ -38,9 +38,10 @@ public class SingletonBehaviourBase : MonoBehaviour
     private void OnDestroy()
     {
         OnGODestroy();
-        // Removes the entry by type, so a destroyed duplicate would also clear the registered
-        // instance.
-        singletons.Remove(this.GetType());
+        // Removes the entry only when it is this instance, so a destroyed duplicate leaves the
+        // registered instance in place.
+        if (singletons.TryGetValue(this.GetType(), out SingletonBehaviourBase singleton) && ReferenceEquals(singleton, this))
+            singletons.Remove(this.GetType());
     }
 
     public virtual void OnAwake() { }

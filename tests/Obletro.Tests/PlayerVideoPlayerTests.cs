@@ -49,6 +49,15 @@ namespace Obletro.Tests
             Assert.True(repository.TryGet("E", out found));
             Assert.Empty(found);
             Assert.Equal(videos, Object.FindObjectOfType<LogScreen>().GetComponentInChildren<Text>().text);
+
+            // A new scene logs on its own log screen; without a content folder it logs that and lists nothing.
+            EngineLoop.Reset();
+            Directory.Delete(videos, true);
+            PlayerScene.Build(new[] { "Anatomy=A" });
+            Frames(1);
+            Assert.Equal("not working", Object.FindObjectOfType<LogScreen>().GetComponentInChildren<Text>().text);
+            Assert.True(VRVideoPlayer.Instance.videoContentRepository.TryGet("A", out found));
+            Assert.Empty(found);
         }
 
         [Fact]
@@ -112,6 +121,8 @@ namespace Obletro.Tests
                 Assert.Equal((name, sphere, keyword), (name, rig.Shown.name, string.Join(",", rig.Shown.sharedMaterial.shaderKeywords)));
             }
 
+            new GameObject("SecondDownloader").AddComponent<ImageDownloader>();
+            Frames(1);
             rig.Player.StartVideo(new VideoContent { Path = Png("pic.png", 8, 4), Name = "pic_tb", Type = ContentType.Image });
 
             var shown = rig.Shown;

@@ -50,7 +50,7 @@ namespace TalviRen.VideoPlayer{
             }
 
             contentDirectory = FileUtilities.GetContentDirectory("VRVideos");
-            if(contentDirectory == null)
+            if(string.IsNullOrEmpty(contentDirectory))
             {
                 LogScreen.Instance.SetLogText("not working");
             }
@@ -63,8 +63,8 @@ namespace TalviRen.VideoPlayer{
             pathsToVideos = videoData.pathData;
             foreach (DataHolder data in pathsToVideos)
             {
-                // A missing folder gives an empty list, so the key is still added.
-                List<VideoContent> content = GetContentInFolder(Path.Combine(contentDirectory, data.name));
+                // A missing folder, or no content directory, gives an empty list, so the key is still added.
+                List<VideoContent> content = string.IsNullOrEmpty(contentDirectory) ? new List<VideoContent>() : GetContentInFolder(Path.Combine(contentDirectory, data.name));
                 videos.Add(data.key, content);
             }
 
