@@ -41,7 +41,7 @@ namespace TalviRen.VideoPlayer
 
             foreach (var directory in directories)
             {
-                if (string.Equals(Path.GetFileNameWithoutExtension(directory), folder, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Path.GetFileName(directory), folder, StringComparison.OrdinalIgnoreCase))
                 {
                     return directory;
                 }
@@ -49,7 +49,7 @@ namespace TalviRen.VideoPlayer
                 var subDirectories = Directory.GetDirectories(directory);
                 foreach (var subDirectory in subDirectories)
                 {
-                    if (string.Equals(Path.GetFileNameWithoutExtension(subDirectory), folder, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetFileName(subDirectory), folder, StringComparison.OrdinalIgnoreCase))
                     {
                         return subDirectory;
                     }
