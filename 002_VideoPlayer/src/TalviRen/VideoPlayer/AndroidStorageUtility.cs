@@ -74,7 +74,7 @@ namespace TalviRen.VideoPlayer
 
         public static List<string> GetExternalFilesDirectories(ExternalStorageType externalStorageType)
         {
-            return GetExternalFilesDirectoriesObjects(externalStorageType).Select(directoryPathObject => directoryPathObject.Call<string>("getAbsolutePath")).ToList();
+            return GetExternalFilesDirectoriesObjects(externalStorageType).Select(directoryPathObject => { using (directoryPathObject) { return directoryPathObject.Call<string>("getAbsolutePath"); } }).ToList();
         }
 
         private static List<AndroidJavaObject> GetExternalFilesDirectoriesObjects(ExternalStorageType externalStorageType)
@@ -107,9 +107,12 @@ namespace TalviRen.VideoPlayer
                         }
                     }
                 }
+                // Only the returned Java objects are kept; disposing them is left to the caller.
+                foreach (AndroidJavaObject directory in externalFilesDirectories.Except(mediaDirectories))
+                {
+                    directory.Dispose();
+                }
             }
-            // The returned Java objects are not disposed here; disposing them is left to the
-            // caller.
             return mediaDirectories;
         }
     }
