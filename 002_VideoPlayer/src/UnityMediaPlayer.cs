@@ -33,6 +33,10 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
     private string loadedContentUrl = string.Empty;
 
     private DateTime loadStartTime = DateTime.UtcNow;
+    /// <summary>
+    /// Set while a video loads, so only the seek that ends the load reports loading done.
+    /// </summary>
+    private bool videoLoading;
 
     public bool VideoSeekActive { get; private set; }
     private float seekingTime = 0.0f;
@@ -103,6 +107,9 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
                 prebuildVideoContent.Name = "";
                 this.content = prebuildVideoContent;
                 SetVideoActiveRenderer();
+                // The player now holds the clip, so the next path is prepared again.
+                loadedContentUrl = string.Empty;
+                videoLoading = true;
             }
 
             return;
@@ -134,6 +141,7 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
 
             SetVideoActiveRenderer();
             headsetIsMounted = true;
+            videoLoading = true;
             if (content.Path.Equals(loadedContentUrl))
             {
                 // Same path as last time: rewinds instead of preparing again, so OnVideoPrepared
@@ -202,7 +210,8 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
 
     private void OnSeekCompleted(VideoPlayer source)
     {
-        activeRenderer.material.SetTexture("_MainTex", videoPlayer.targetTexture); OnFinishedLoading(null);
+        activeRenderer.material.SetTexture("_MainTex", videoPlayer.targetTexture);
+        if (videoLoading) { videoLoading = false; OnFinishedLoading(null); }
     }
 
     private void OnVideoEndReached(VideoPlayer source)
@@ -242,7 +251,7 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
             Vector2 maxSize = new Vector2(1920, 1920);
             float ratioSwap = height / width;
 
-            if (width > maxSize.x)
+            if (width > maxSize.x && width >= height)
             {
                 maxSize.y = maxSize.x * ratioSwap;
             }

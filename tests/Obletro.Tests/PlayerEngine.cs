@@ -63,14 +63,14 @@ namespace Obletro.Tests
             return go;
         }
 
-        /// <summary>A tiny MP4: ftyp, then moov with mvhd (the duration) and a 64x32 video trak.</summary>
-        protected string Mp4(string name, double seconds)
+        /// <summary>A tiny MP4: ftyp, then moov with mvhd (the duration) and a video trak (64x32 unless given).</summary>
+        protected string Mp4(string name, double seconds, int width = 64, int height = 32)
         {
             static byte[] U32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
             static byte[] Box(string type, params byte[][] parts) =>
                 U32((uint)(8 + parts.Sum(p => p.Length))).Concat(Encoding.ASCII.GetBytes(type)).Concat(parts.SelectMany(p => p)).ToArray();
             var mvhd = Box("mvhd", new byte[12], U32(1000), U32((uint)(seconds * 1000)), new byte[80]);
-            var tkhd = Box("tkhd", new byte[76], U32(64 << 16), U32(32 << 16));
+            var tkhd = Box("tkhd", new byte[76], U32((uint)width << 16), U32((uint)height << 16));
             return Write(name, Box("ftyp", Encoding.ASCII.GetBytes("isom"), new byte[4]).Concat(Box("moov", mvhd, Box("trak", tkhd))).ToArray());
         }
 

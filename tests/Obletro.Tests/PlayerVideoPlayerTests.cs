@@ -31,6 +31,16 @@ namespace Obletro.Tests
             Assert.True(rig.Player.IsPlaying);
             Assert.Equal((file, 2f), (rig.Video.url, rig.Player.TotalTime));
             Assert.InRange(rig.Player.CurrentTime, 0.45f, 0.55f);
+
+            // After the prebuilt clip, the same video is prepared again rather than rewinding the clip.
+            Set(rig.Media, "UsePrebuildVideo", true);
+            Set(rig.Media, "prebuildVideo", new VideoClip(Mp4("intro.mp4", 1)));
+            rig.Media.SetContent(null);
+            Frames(2);
+            Assert.Equal(1f, rig.Player.TotalTime);
+            Assert.True(rig.Player.TryStartVideo("Lesson", "clip"));
+            Frames(2);
+            Assert.Equal((file, 2f), (rig.Video.url, rig.Player.TotalTime));
         }
 
         [Fact]
@@ -129,6 +139,11 @@ namespace Obletro.Tests
             Assert.Equal(("sphereRegularImage", "STEREO_TOP_BOTTOM"), (shown.name, string.Join(",", shown.sharedMaterial.shaderKeywords)));
             Assert.Equal((8, 4), (shown.sharedMaterial.mainTexture.width, shown.sharedMaterial.mainTexture.height));
             Assert.Same(shown, rig.Spheres.GetComponent<ApplyToMesh>().MeshRenderer);
+
+            // A 2D portrait keeps its long side, the height, at 1920.
+            rig.Player.StartVideo(new VideoContent { Path = Mp4("tall_2d.mp4", 1, 2000, 2500), Name = "tall_2d" });
+            Frames(1);
+            Assert.Equal(("sphere2d", new Vector3(15.36f, 1, 19.2f)), (rig.Shown.name, rig.Shown.transform.localScale));
         }
 
         [Fact]
