@@ -216,8 +216,8 @@ namespace TalviRen.VideoPlayer{
                 sprite = FileUtilities.TextureToSprite(ref tex);
             }, true);
 
-            // Returns the sprite already stored when the call returns; the new one is stored only
-            // when the download callback runs.
+            // A local image is read before GetImage returns, so the callback has stored this
+            // video's sprite by now.
             return sprite;
         }
     }
