@@ -108,6 +108,19 @@ public class CreatorTests
 
         s.Do("call OverviewSlideUI[1].OnClickRemove", "call ConfirmPopup.OnConfirm");
         Assert.Equal((first, 1), (s.Lesson.Slides.Single(), Count(s.Show("OverviewSlidesUI"), "slidePrefab")));
+
+        // The forest video renamed in the library, so its details load again: quick changes meanwhile build each list once.
+        void Rename() => s.Await(s.Get<LibraryController>().UpdateVideoAsync(s.Forest, "Bosrand_eac_tb", false));
+        s.Do("call CreatorUI.OpenMediaSelect");
+        s.Wait(() => !s.Show("SelectMediaPopup").Contains("loadingContainer"), "media popup");
+        Rename();
+        s.Do("call OverviewSlidesUI.AddSlide", "call OverviewSlidesUI.AddSlide");
+        s.Wait(() => Count(s.Show("OverviewSlidesUI"), "slidePrefab") >= 3, "three slides");
+        Assert.Equal(3, Count(s.Do("wait 0.5", "show OverviewSlidesUI"), "slidePrefab"));
+        Rename();
+        s.Do("call LibraryContent[1].PreloadToggleChanged false", "call LibraryContent[1].PreloadToggleChanged true");
+        s.Wait(() => Count(s.Show("SelectedContentContainer"), "360 Video") >= 2, "two video rows");
+        Assert.Equal(2, Count(s.Do("wait 0.5", "show SelectedContentContainer"), "360 Video"));
         Assert.Empty(s.App.Errors);
     }
 

@@ -25,6 +25,7 @@ namespace Obletro.Creator
         [SerializeField] private RectTransform addSlideButton = null;
         
         readonly List<OverviewSlideUI> createdSlides = new List<OverviewSlideUI>();
+        int updateCount;
         
         public void AddSlide()
         {
@@ -32,11 +33,12 @@ namespace Obletro.Creator
         }
 
         /// <summary>
-        /// Async void because it is an event handler. Overlapping calls can interleave across the
-        /// awaits and produce duplicate tiles.
+        /// Async void because it is an event handler. Of overlapping calls only the latest builds
+        /// tiles; an earlier one stops after its awaits.
         /// </summary>
         public async void UpdateSlides()
         {
+            int update = ++updateCount;
             foreach (OverviewSlideUI createdSlide in createdSlides)
             {
                 Destroy(createdSlide.gameObject);
@@ -47,6 +49,10 @@ namespace Obletro.Creator
             // Both lookups request details for each selected video again on every refresh.
             IEnumerable<OverviewSlideUI.VideoOption> videos = await GetVideoOptions();
             Dictionary<long, Sprite> thumbnails = await GetVideoThumbnail();
+            if (update != updateCount)
+            {
+                return;
+            }
 
             int index = 0;
             foreach (Lessons.Slides.Slide slide in editLessonRepository.EditingLesson.Slides)
@@ -104,7 +110,7 @@ namespace Obletro.Creator
         private async Task<IEnumerable<OverviewSlideUI.VideoOption>> GetVideoOptions()
         {
             List<OverviewSlideUI.VideoOption> videos = new List<OverviewSlideUI.VideoOption>();
-            foreach (long videoId in editLessonRepository.SelectedVideos)
+            foreach (long videoId in editLessonRepository.SelectedVideos.ToArray())
             {
                 try
                 {
@@ -127,7 +133,7 @@ namespace Obletro.Creator
         private async Task<Dictionary<long, Sprite>> GetVideoThumbnail()
         {
             Dictionary<long, Sprite> thumbnails = new Dictionary<long, Sprite>();
-            foreach (long videoId in editLessonRepository.SelectedVideos)
+            foreach (long videoId in editLessonRepository.SelectedVideos.ToArray())
             {
                 try
                 {

@@ -25,9 +25,12 @@ namespace Obletro.Creator.SelectContent
 
 
         private readonly List<AddedContentUI> addedContentUIs = new List<AddedContentUI>();
+        private int updateCount;
 
         public async void UpdateContainer()
         {
+            // A later call overtakes this one: it then stops after its awaits and adds no rows.
+            int update = ++updateCount;
             foreach (var addedContentUI in addedContentUIs)
             {
                 // DestroyImmediate removes the old rows at once, so the layout rebuild at the end
@@ -38,7 +41,7 @@ namespace Obletro.Creator.SelectContent
 
             bool couldNotFoundAllVideos = false;
 
-            foreach (var videoId in editLessonService.SelectedVideos)
+            foreach (var videoId in new List<long>(editLessonService.SelectedVideos))
             {
                 // Only NotFoundException is handled here. Any other failure ends the refresh.
                 try
@@ -47,6 +50,11 @@ namespace Obletro.Creator.SelectContent
                     var details = await libraryRepository.GetVideoDetailsFileAsync(videoId);
 
                     var thumbnail = await thumbnailsRepository.TryGetThumbnail(details.Thumbnail);
+                    if (update != updateCount)
+                    {
+                        return;
+                    }
+
                     var contentUI = Instantiate(contentUIPrefab, transform);
                     contentUI.Fill("360 Video", VideoNameHelper.RemoveSuffix(details.Title), string.Empty, thumbnail, () =>
                     {
@@ -68,7 +76,7 @@ namespace Obletro.Creator.SelectContent
                 }
 
             }
-            if (couldNotFoundAllVideos)
+            if (couldNotFoundAllVideos && update == updateCount)
             {
                 errorPopupFactory.Create("Niet alle video's konden worden gevonden.");
             }
