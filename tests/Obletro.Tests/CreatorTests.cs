@@ -165,6 +165,13 @@ public class CreatorTests
         Assert.Equal((false, "Havenles 2"), (lessons.Any(l => l.Id == id), lessons.Single(l => l.Id == repo.EditingLessonId).Title));
         Assert.Contains(repo.EditingLessonId, PlayerPrefsPreloadSelector.GetPreloadedLessons());
         Assert.Empty(s.App.Errors);
+
+        // The server refuses the new lesson (one of its videos deleted from the library): the saved one stays.
+        s.Await(s.Get<LibraryController>().RemoveVideoAsync(s.Forest));
+        var saved = repo.EditingLessonId;
+        s.Do("call CreatorUI.Save");
+        s.Wait(() => s.Show("ErrorPopup").Contains("400") && s.Show("UploadProgressPopup") == "", "refused save");
+        Assert.Contains(s.Await(api.GetAllLessonsAsync(1)).Results, l => l.Id == saved && l.Title == "Havenles 2");
     }
 
     [Fact]

@@ -179,8 +179,12 @@ namespace Obletro.Creator
                     LessonEditData lessonEditData = FileHelper.LoadLessonData(editDataPath);
 
                     editLessonRepository.SelectedVideos.Clear();
-                    // Cleared without Dispose, so textures of pictures already in the list are not
-                    // released here.
+                    // Textures of pictures already in the list are released before it is cleared.
+                    foreach (AddedPicture picture in editLessonRepository.SelectedPictures)
+                    {
+                        picture.Dispose();
+                    }
+
                     editLessonRepository.SelectedPictures.Clear();
                     editLessonRepository.SelectedVideos.AddRange(lessonEditData.AddedVideos);
                     foreach (LessonEditData.AddedImage addedImage in lessonEditData.AddedImages)
@@ -302,6 +306,7 @@ namespace Obletro.Creator
                 // it is missing.
                 File.Delete(zipTarget);
                 ZipFile.CreateFromDirectory(pathToTempStorage, zipTarget);
+                Directory.Delete(pathToTempStorage, true);
             }
             catch (UnauthorizedAccessException e)
             {
@@ -320,26 +325,15 @@ namespace Obletro.Creator
             }
 
             bool wasPreloaded = false;
+            long existingLessonId = editLessonRepository.EditingLessonId;
 
-            // Editing an existing lesson deletes it and adds a new one, so the id changes after a
-            // save.
-            if (editLessonRepository.EditingLessonId >= 0)
+            // Editing an existing lesson adds a new one and deletes the old one only once the new
+            // one is uploaded, so the id changes after a save and a failed save loses nothing.
+            if (existingLessonId >= 0)
             {
                 System.Collections.Generic.List<long> preloadedLessons = PlayerPrefsPreloadSelector.GetPreloadedLessons();
-                // The preload state is read before removal because it is keyed by the old id and
-                // must be carried over to the new one.
-                wasPreloaded = preloadedLessons.Contains(editLessonRepository.EditingLessonId);
-
-                //Remove existing lesson
-                try
-                {
-                    await libraryRepository.RemoveLesson(editLessonRepository.EditingLessonId);
-                }
-                catch (System.Net.WebException e)
-                {
-                    Debug.LogError($"Exception while removing lesson {editLessonRepository.EditingLessonId}: {e}");
-                    return new UploadLessonResult(false, LessonError.Network, e.Message);
-                }
+                // The preload state is keyed by the old id and must be carried over to the new one.
+                wasPreloaded = preloadedLessons.Contains(existingLessonId);
             }
 
             //Create new lesson
@@ -372,6 +366,20 @@ namespace Obletro.Creator
             {
                 Debug.LogError(e);
                 return new UploadLessonResult(false, LessonError.Network, e.Message);
+            }
+
+            if (existingLessonId >= 0)
+            {
+                //Remove existing lesson
+                try
+                {
+                    await libraryRepository.RemoveLesson(existingLessonId);
+                }
+                catch (System.Net.WebException e)
+                {
+                    Debug.LogError($"Exception while removing lesson {existingLessonId}: {e}");
+                    return new UploadLessonResult(false, LessonError.Network, e.Message);
+                }
             }
 
             // Message and error keep their default values on success.
