@@ -33,6 +33,8 @@ namespace Obletro.Creator.SelectContent
             // The default name is the file name without its extension, e.g. "beach" for
             // "beach.png".
             nameInput.text = Path.GetFileNameWithoutExtension(pictureFile);
+            // The change listener is attached only in OnEnable, so the default name is checked here.
+            OnNameChanged(nameInput.text);
         }
 
         public void AddPicture()
@@ -58,7 +60,8 @@ namespace Obletro.Creator.SelectContent
 
         private void OnDestroy()
         {
-            // This popup created the texture, so it frees it here.
+            // This popup created the texture and its sprite, so it frees both here.
+            Destroy(image.sprite);
             Destroy(texture);
         }
 

@@ -49,12 +49,21 @@ namespace Obletro.Creator.SelectContent
             }
 
             var preloadedVideos = await libraryController.GetPreloadedVideos();
+            // The popup may have been closed while it waited.
+            if (this == null)
+            {
+                return;
+            }
 
             foreach(var video in preloadedVideos)
             {
                 // Thumbnails are fetched one at a time. The loading panel stays up until every row
                 // exists.
                 var sprite = await thumbnailsRepository.TryGetThumbnail(video.Thumbnail);
+                if (this == null)
+                {
+                    return;
+                }
                 var content = Instantiate(contentPrefab, videoContainer);
                 // The box starts checked for videos the lesson already uses.
                 content.Fill(Utilities.VideoNameHelper.RemoveSuffix(video.Title), editLessonService.SelectedVideos.Contains(video.Id), video.Id, false, sprite);

@@ -19,6 +19,7 @@ namespace Obletro.Creator.SelectContent
         [SerializeField] private AddedContentUI contentUIPrefab;
 
         private readonly List<AddedContentUI> addedContentUIs = new List<AddedContentUI>();
+        private readonly List<Sprite> sprites = new List<Sprite>();
 
         private void OnEnable()
         {
@@ -38,12 +39,17 @@ namespace Obletro.Creator.SelectContent
                 DestroyImmediate(addedContentUI.gameObject);
             }
             addedContentUIs.Clear();
+            foreach(var sprite in sprites)
+            {
+                Destroy(sprite);
+            }
+            sprites.Clear();
 
             foreach(var selectedPicture in editLessonService.SelectedPictures)
             {
                 var contentUI = Instantiate(contentUIPrefab, transform);
-                // Each rebuild makes a fresh sprite over the picture's texture. The texture itself
-                // is not copied.
+                // Each rebuild makes a fresh sprite over the picture's texture and destroys the
+                // previous ones. The texture itself is not copied.
                 var sprite = Sprite.Create(
                     selectedPicture.Texture, 
                     new Rect(0, 0, selectedPicture.Texture.width, selectedPicture.Texture.height), 
@@ -62,6 +68,7 @@ namespace Obletro.Creator.SelectContent
                         });
                 });
                 addedContentUIs.Add(contentUI);
+                sprites.Add(sprite);
             }
 
             LayoutRebuilder.ForceRebuildLayoutImmediate(transform as RectTransform);

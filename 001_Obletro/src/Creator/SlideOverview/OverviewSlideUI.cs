@@ -59,7 +59,7 @@ namespace Obletro.Creator.SlideOverview
             // A video missing from the options gives -1 + 1 = 0, which selects the placeholder.
             // The video at index 2 gives value 3.
             videoDropdown.value = videoOptons.ToList().FindIndex(v => v.Id == videoId) + 1;
-            // Kept so that choosing the placeholder can be undone. Later picks do not update it.
+            // Kept so that choosing the placeholder can be undone. Each later pick updates it.
             originalVideoValue = videoDropdown.value;
 
             // Ids without a thumbnail fall back to the default thumbnail.
@@ -97,6 +97,7 @@ namespace Obletro.Creator.SlideOverview
             }
 
             var option = videoOptions[selectedIndex];
+            originalVideoValue = videoDropdown.value;
 
             if (videoThumbnail.TryGetValue(option.Id, out Sprite sprite))
             {
