@@ -79,8 +79,8 @@ namespace TalviRen.Caching
         }
 
         /// <summary>
-        /// Removing all downloads is expected to raise removed events, each of which counts down a
-        /// pending download and marks the sync as failed.
+        /// Removing all downloads is expected to raise cancelled and removed events; each marks the
+        /// sync as failed, and the first for each download of this sync counts it down.
         /// </summary>
         public void CancelCurrentSync()
         {
@@ -194,8 +194,9 @@ namespace TalviRen.Caching
                 DeleteCachedFile( meta );
             }
 
-            // ...and all remaining files.
-            foreach( string s in Directory.GetFiles( GetCacheFolderFullPath() ) )
+            // ...and all remaining files, if anything was ever downloaded.
+            string folder = GetCacheFolderFullPath();
+            foreach( string s in Directory.Exists( folder ) ? Directory.GetFiles( folder ) : new string[0] )
             {
                 try
                 {
@@ -363,9 +364,10 @@ namespace TalviRen.Caching
                 if( doDelete )
                 {
                     // The length is read before deletion; if deletion fails the bytes are still
-                    // counted as cleared.
+                    // counted as cleared. A meta whose file is gone frees nothing.
                     FileInfo info = new FileInfo( metas[i].FilePath );
-                    bytesToClear -= info.Length;
+                    if( info.Exists )
+                        bytesToClear -= info.Length;
 
                     DeleteCachedFile( metas[i] );
                 }
@@ -392,7 +394,8 @@ namespace TalviRen.Caching
                         }
                     }
 
-                    if( !isCached )
+                    // A file listed twice (a video chosen and also forced by a lesson) is fetched once.
+                    if( !isCached && !uncachedFiles.Exists( f => f.ID == cachableFile.ID ) )
                     {
                         Debug.Log( $"File is not cached: {cachableFile.ID}" );
                         uncachedFiles.Add( cachableFile );
@@ -432,16 +435,16 @@ namespace TalviRen.Caching
                     }
                 }
                 // Store the lastChanged time for the download ID now, so we place the correct value in the cacheMetaManager when the download completes.
-                downloads_id2lastChanged.Add( file.ID, file.LastChangedUTC );
+                downloads_id2lastChanged[file.ID] = file.LastChangedUTC;
             }
             // The careful eyes will see that the progress can only go from 1/x to 0/x via this method, but never back up to 1/x if a new download is added. This could happen
             // if a download finishes before the last item is enqueued, resulting in 0/total downloads being reached. This is less of an issue in a scenario where we always synchronize
             // all files (like uploader requirements or runtime representation), because they'll always start at 0% and should immediately have files to download.
             lock (pendingDownloadsLock)
             {
-                // With no files to download, totalDownloads is 0 and the ratio is NaN; completion
+                // With no files to download, progress is reported finished (0) and completion
                 // then fires immediately.
-                OnDownloadProgressChanged?.Invoke( (float) pendingDownloads / (float) totalDownloads );
+                OnDownloadProgressChanged?.Invoke( totalDownloads == 0 ? 0f : (float) pendingDownloads / (float) totalDownloads );
 
                 if( pendingDownloads == 0 )
                 {
@@ -544,9 +547,9 @@ namespace TalviRen.Caching
                 // The meta keeps the final path without .tmp, which is where the completed file is
                 // expected to be read from.
                 cacheMetaManager.AddMeta( new CachableFile( download.Title, download.Url, Path.GetExtension( fileName ), download.Total, lastChanged ), fileName );
-                downloads_id2lastChanged.Remove( download.Title );
-
-                FinishPendingDownload();
+                // Only a download queued by this sync counts down its pending downloads.
+                if( downloads_id2lastChanged.Remove( download.Title ) )
+                    FinishPendingDownload();
             }
         }
 
@@ -556,9 +559,9 @@ namespace TalviRen.Caching
             errorWhileCaching = true;
 
             // Remove the lastChanged time for this download, since we won't add it to the meta manager.
-            downloads_id2lastChanged.Remove( download.Title );
-
-            FinishPendingDownload();
+            // Only a download queued by this sync counts down its pending downloads, and only once.
+            if( downloads_id2lastChanged.Remove( download.Title ) )
+                FinishPendingDownload();
         }
 
         private void OnDownloadStarted( ADownload download )
@@ -575,9 +578,9 @@ namespace TalviRen.Caching
             errorWhileCaching = true;
 
             // Remove the lastChanged time for this download, since we won't add it to the meta manager.
-            downloads_id2lastChanged.Remove( download.Title );
-
-            FinishPendingDownload();
+            // Only a download queued by this sync counts down its pending downloads, and only once.
+            if( downloads_id2lastChanged.Remove( download.Title ) )
+                FinishPendingDownload();
         }
 
         private void OnDownloadDeleted( ADownload download )
@@ -586,9 +589,9 @@ namespace TalviRen.Caching
             errorWhileCaching = true;
 
             // Remove the lastChanged time for this download, since we won't add it to the meta manager.
-            downloads_id2lastChanged.Remove( download.Title );
-
-            FinishPendingDownload();
+            // Only a download queued by this sync counts down its pending downloads, and only once.
+            if( downloads_id2lastChanged.Remove( download.Title ) )
+                FinishPendingDownload();
         }
 
         private void OnDownloadRemoved( ADownload download )
@@ -600,9 +603,9 @@ namespace TalviRen.Caching
             errorWhileCaching = true;
 
             // Remove the lastChanged time for this download, since we won't add it to the meta manager.
-            downloads_id2lastChanged.Remove( download.Title );
-
-            FinishPendingDownload();
+            // Only a download queued by this sync counts down its pending downloads, and only once.
+            if( downloads_id2lastChanged.Remove( download.Title ) )
+                FinishPendingDownload();
         }
 
         private static string GetCacheFolderFullPath()

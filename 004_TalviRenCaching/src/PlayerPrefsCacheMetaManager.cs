@@ -22,11 +22,11 @@ namespace TalviRen.Caching
             string metaJson = JsonConvert.SerializeObject( new CachedFileMeta( file.ID, path, file.URL, file.LastChangedUTC ) );
             PlayerPrefs.SetString( filePPKey, metaJson );
 
-            // The ID is appended without a duplicate check, so adding the same ID twice leaves it
-            // listed twice.
+            // An ID already listed (a file added again) is not listed twice.
             IdsCollection ids = GetAllIDs();
             var idList = ids.Ids.ToList();
-            idList.Add( file.ID );
+            if( !idList.Contains( file.ID ) )
+                idList.Add( file.ID );
             ids.Ids = idList.ToArray();
             var idsJson = JsonConvert.SerializeObject( ids );
             Debug.Log( $"AddMeta: ids count = {ids.Ids.Length}, json = {idsJson}" );

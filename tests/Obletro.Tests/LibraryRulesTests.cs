@@ -56,6 +56,8 @@ namespace Obletro.Tests
             var oldest = Cached("oldest", 1);
             var stale = Cached("stale", 2);
             var newer = Cached("newer", 3);
+            // A meta whose file was removed from disk, the first to clear.
+            File.Delete(Cached("gone", 0));
             var results = new List<bool>();
 
             // 10 GB less 200 bytes to fetch with 300 bytes kept after the stale file goes: 100 bytes must be cleared.
@@ -69,6 +71,30 @@ namespace Obletro.Tests
             Assert.True(cache.TryGetCachedFilePath("stale", out var fresh) && File.ReadAllBytes(fresh).Length != 100);
             Assert.True(cache.TryGetCachedFilePath("big", out _));
             Assert.False(cache.TryGetCachedFilePath("oldest", out _));
+            Assert.False(cache.TryGetCachedFilePath("gone", out _));
+        }
+
+        [Fact]
+        public void SyncFetchesAFileListedTwiceOnceAndCancelCountsOnlyItsOwnDownloads()
+        {
+            ContentServer.Start();
+            var cache = CacheManager();
+            var results = new List<bool>();
+            var progress = new List<float>();
+            cache.OnDownloadProgressChanged += progress.Add;
+
+            // A video chosen and also forced by a preloaded lesson comes twice.
+            cache.SynchronizeCache(new[] { Cachable("both", 0, 0), Cachable("both", 0, 0) }.Select(f => new SimpleCachable(f)), results.Add);
+            Assert.True(app.RunUntil(() => results.Count > 0, 30));
+            Assert.True(cache.TryGetCachedFilePath("both", out _));
+
+            // The finished download stays in the downloader's table; cancelling raises cancelled and removed for all three.
+            cache.SynchronizeCache(new[] { Cachable("a", 0, 0), Cachable("b", 0, 0) }.Select(f => new SimpleCachable(f)), results.Add);
+            cache.CancelCurrentSync();
+            app.RunUntil(() => false, 0.3f);
+
+            Assert.Equal(new[] { false, true }, results);
+            Assert.Equal(new[] { 1f, 0f, 1f, 0.5f, 0f }, progress);
         }
 
         [Fact]
