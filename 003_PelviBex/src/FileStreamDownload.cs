@@ -66,10 +66,11 @@ public class FileStreamDownload : ADownload
 
     public void Cancel()
     {
-        // Aborting raises the completion callback, so OnComplete may still run after this and
-        // overwrite the Cancelled status.
+        // Set before aborting, since aborting raises the completion callback, which then leaves a
+        // cancelled download alone. A failed download stays Failed.
+        if (status != Status.Failed)
+            status = Status.Cancelled;
         request.Abort();
-        status = Status.Cancelled;
     }
 
     public void OnAdded()
@@ -84,6 +85,8 @@ public class FileStreamDownload : ADownload
 
     void OnComplete(AsyncOperation asyncOp)
     {
+        if (status == Status.Cancelled)
+            return;
         // Any network or HTTP error is reported as Error.Unknown; the details only go to the log.
         if (request.HasError)
         {

@@ -15,12 +15,6 @@ public class FileStreamDownloadWebRequest : DownloadWebRequest
         buffer = new byte[DEFAULT_BUFFER_SIZE];
     }
 
-    ~FileStreamDownloadWebRequest()
-    {
-        Abort();
-        Request.Dispose();
-    }
-    
     /// <summary>
     /// The request is aborted before the handler so no data is written after the handler closes and
     /// deletes the file.

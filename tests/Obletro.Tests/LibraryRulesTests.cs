@@ -156,6 +156,33 @@ namespace Obletro.Tests
             Assert.Equal(new[] { "thumb", "missing Unknown" }, done);
             Assert.Equal((true, false), (File.Exists(path), File.Exists(path + ".tmp")));
             Assert.False(File.Exists(missing) || File.Exists(missing + ".tmp"));
+
+            // The failed download stays Failed, so removing by that status finds it.
+            downloader.OnRemovedEvent.AddListener(d => done.Add("removed " + d.Title));
+            downloader.RemoveAllWithStatus(FetchStatus.Failed);
+            Assert.Equal("removed missing", done.Last());
+
+            // A running download that is removed reports no error or completion after its abort.
+            downloader.TryEnqueue("late", Png, Path.Combine(app.DataPath, "late.png"), new Dictionary<string, string>(), DateTime.UtcNow, out _);
+            Assert.True(app.RunUntil(() => downloader.downloads.Values.Any(d => d.Title == "late" && d.Status == nl.ElraNo.Status.Downloading), 30));
+            downloader.RemoveAll();
+            app.RunUntil(() => false, 0.5f);
+            Assert.Equal(new[] { "removed thumb", "removed late" }, done.Skip(3));
+        }
+
+        [Fact]
+        public void ACollectedRequestThatWasNeverSentLeavesTheFileAtItsPathAlone()
+        {
+            var path = Path.Combine(app.DataPath, "shared.mp4.tmp");
+            File.WriteAllText(path, "part of the running download");
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            static void Drop(string p) => new FileStreamDownloadWebRequest(Png, p, new Dictionary<string, string>());
+
+            Drop(path);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            Assert.Equal("part of the running download", File.ReadAllText(path));
         }
 
         static DownloaderManager Downloader()
