@@ -253,25 +253,21 @@ public class FetchDownloader : AUpdatingDownloader
         bool replaceLast;
         lock (eventQueueLock)
         {
-            // The check and the replacement below take the lock separately. Update could drain the
-            // queue between the two, so the replacement has to be rechecked under one lock or a
-            // block can land on the wrong index.
+            // The check and the replacement below take the lock once, so Update cannot drain the
+            // queue, nor another callback append, between the two.
             replaceLast = eventQueue.Count > 0 && eventQueue[eventQueue.Count - 1].EventType == EventType.Progress &&
                 eventQueue[eventQueue.Count - 1].Download.Call<int>("getId") == download.Call<int>("getId");
-        }
 
-        // Consecutive progress events for the same id are merged so that only the latest one is
-        // dispatched each frame. Progress for different ids is never merged.
-        if (replaceLast)
-        {
-            lock (eventQueueLock)
+            // Consecutive progress events for the same id are merged so that only the latest one is
+            // dispatched each frame. Progress for different ids is never merged.
+            if (replaceLast)
             {
                 eventQueue[eventQueue.Count - 1] = eventBlock;
             }
-        }
-        else
-        {
-            AddToQueue(eventBlock);
+            else
+            {
+                AddToQueue(eventBlock);
+            }
         }
     }
 

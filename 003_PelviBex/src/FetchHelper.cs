@@ -379,14 +379,15 @@ public class FetchHelper
     /// </summary>
     public void GetDownloadsWithStatus(List<FetchStatus> statuses, UnityAction<AndroidJavaObject> callback)
     {
-        object[] objs = new object[statuses.Count];
+        AndroidJavaObject[] objs = new AndroidJavaObject[statuses.Count];
         for (int i = 0; i < statuses.Count; i++)
         {
             objs[i] = statusClass.CallStatic<AndroidJavaObject>("valueOf", (int)statuses[i]);
         }
 
         AndroidJavaObject arrays = new AndroidJavaClass("java.util.Arrays");
-        AndroidJavaObject statusesObj = arrays.CallStatic<AndroidJavaObject>("asList", objs);
+        // The array goes as the single argument asList takes, not spread into one argument a status.
+        AndroidJavaObject statusesObj = arrays.CallStatic<AndroidJavaObject>("asList", (object)objs);
 
         fetchInstance = fetchInstance.Call<AndroidJavaObject>("getDownloadsWithStatus", statusesObj, new DownloadListFunc(callback));
     }
