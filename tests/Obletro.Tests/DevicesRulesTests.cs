@@ -134,15 +134,28 @@ namespace Obletro.Tests
         }
 
         [Fact]
-        public void BinderTakesProjectAndPlainTypesOnly()
+        public void BinderTakesTheMessageTypesOnly()
         {
             var binder = (SerializationBinder)Activator.CreateInstance(typeof(ClientsCommunicationService).GetNestedType("ClientMessageBinder", BindingFlags.NonPublic));
             Type Bind(Type type) => binder.BindToType(type.Assembly.FullName, type.FullName);
 
             Assert.Equal(typeof(ClientMessage), Bind(typeof(ClientMessage)));
-            Assert.Equal(typeof(List<string>), Bind(typeof(List<string>)));
-            foreach (var refused in new[] { typeof(System.IO.FileInfo), typeof(List<System.IO.FileInfo>), typeof(Action) })
+            Assert.Equal(typeof(ClientMessageType), Bind(typeof(ClientMessageType)));
+            foreach (var refused in new[] { typeof(StudentDevicesRepository), typeof(HostMessage), typeof(List<string>), typeof(System.IO.FileInfo), typeof(List<System.IO.FileInfo>), typeof(Action) })
                 Assert.Throws<SerializationException>(() => Bind(refused));
+        }
+
+        [Fact]
+        public void SendingGoesOnAfterASendToADroppedDeviceFails()
+        {
+            var service = T<ClientsCommunicationService>();
+            var clients = (Dictionary<string, Unclassified.Net.AsyncTcpClient>)typeof(ClientsCommunicationService)
+                .GetField("connectedClients", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service);
+            clients["H1"] = new Unclassified.Net.AsyncTcpClient(); // its connection is gone: a send throws
+            service.SendToDevice("H1", HostMessage.CreatePauseLesson());
+            service.SendToDevice("H1", HostMessage.CreateStopLesson());
+            typeof(ClientsCommunicationService).GetMethod("UpdateLoop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+            Assert.True(app.RunUntil(() => queue.Count == 0, 3), "the update loop ended at the failed send");
         }
     }
 }

@@ -4,12 +4,16 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using NetworkDiscoveryUnity;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obletro.Dashboard.CreateGroups;
+using Obletro.DeviceCommunication.Data;
 using Obletro.Library;
 using Obletro.Tests.Support;
 using Obletro.VideoPlayer;
@@ -104,6 +108,30 @@ namespace Obletro.Tests
             headsets.Send("quit");
             Until(app, () => !app.Do("show SimpleTable").Contains("HEADSET"), "silent headsets dropped out");
             Assert.Empty(app.Errors);
+        }
+
+        [Fact]
+        public void MessagesSharingAChunkAreAllReadAndBadBytesAreDropped()
+        {
+            using var app = Start();
+            var devices = Resolve<Obletro.StudentDeviceManagement.StudentDevicesRepository>(app);
+            static byte[] Register(string id)
+            {
+                using var graph = new MemoryStream();
+#pragma warning disable SYSLIB0011 // the headsets' protocol
+                new BinaryFormatter().Serialize(graph, new ClientMessage(ClientMessageType.RegisterAttendance, id));
+#pragma warning restore SYSLIB0011
+                return graph.ToArray();
+            }
+            using var headset = new TcpClient();
+            headset.Connect(IPAddress.Loopback, 5042);
+            headset.GetStream().Write(Register("T-1").Concat(Register("T-2")).ToArray());
+            Until(app, () => devices.AllDevices.Count() == 2, "both messages of one chunk read");
+
+            headset.GetStream().Write(Encoding.ASCII.GetBytes("no message at all, only some text"));
+            Until(app, () => app.Errors.Any(e => e.Contains("SerializationException")), "bad bytes refused");
+            headset.GetStream().Write(Register("T-3"));
+            Until(app, () => devices.AllDevices.Count() == 3, "the next message read");
         }
 
         [Fact]

@@ -159,9 +159,22 @@ namespace Obletro.DeviceCommunication
                 
                 recivedMessages.Enqueue(message);
                 Debug.Log($"Receive from {message.DeviceId} message: {message.messageType}");
+
+                // Messages are bare graphs one after another, so one chunk may hold several; a graph cut
+                // off at the end of the bytes throws below and waits for the rest.
+                if (client.ByteBuffer.Count > 0)
+                {
+                    await OnReceive(client, count);
+                }
             }
             catch (Exception e)
             {
+                // A graph that fails before the end of the bytes is malformed; with no framing the bytes
+                // after it cannot be read either, so all are dropped.
+                if (stream != null && stream.Position < stream.Length)
+                {
+                    client.ByteBuffer.Clear();
+                }
                 Debug.LogException(e);
             }
             finally
@@ -200,7 +213,15 @@ namespace Obletro.DeviceCommunication
                 {
                     if (connectedClients.TryGetValue(message.deviceId, out var client))
                     {
-                        await Send(client, message.message);
+                        try
+                        {
+                            await Send(client, message.message);
+                        }
+                        catch (Exception e)
+                        {
+                            // The device has just dropped its connection; OnClose follows.
+                            Debug.LogWarning($"Could not send {message.message.messageType} to {message.deviceId}: {e.Message}");
+                        }
                         await Awaiters.Seconds(0.2f);
                     }
                 }
@@ -221,38 +242,11 @@ namespace Obletro.DeviceCommunication
                 return type;
             }
 
+            // Exactly the message and what it holds: DeviceId is written as a plain string, which
+            // needs no type.
             private static bool IsAllowed(Type type)
             {
-                if (type.IsArray)
-                {
-                    return IsAllowed(type.GetElementType());
-                }
-
-                if (typeof(Delegate).IsAssignableFrom(type))
-                {
-                    return false;
-                }
-
-                if (type.IsGenericType && !type.GetGenericArguments().All(IsAllowed))
-                {
-                    return false;
-                }
-
-                if (type.Assembly == typeof(ClientMessage).Assembly
-                    || (type.Namespace != null && type.Namespace.StartsWith("Obletro.")))
-                {
-                    return true;
-                }
-
-                return type.Assembly == typeof(object).Assembly
-                       && (type.IsPrimitive
-                           || type.IsEnum
-                           || type == typeof(string)
-                           || type == typeof(decimal)
-                           || type == typeof(Guid)
-                           || type == typeof(DateTime)
-                           || type == typeof(TimeSpan)
-                           || type.Namespace == "System.Collections.Generic");
+                return type == typeof(ClientMessage) || type == typeof(ClientMessageType);
             }
         }
     }
