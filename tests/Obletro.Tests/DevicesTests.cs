@@ -209,6 +209,12 @@ namespace Obletro.Tests
             Assert.Equal(new[] { 1, 1, 1 }, groups.Groups.OrderBy(g => g.Index).Select(g => g.Students.Count()));
             app.Do("call CreateGroupUI[1].SelectAll");
             Assert.Equal(new[] { 0, 3, 0 }, groups.Groups.OrderBy(g => g.Index).Select(g => g.Students.Count()));
+            // Deselect all takes back only the group's own students; the one in group 3 stays there.
+            Obletro.Host.Frames.Step();
+            Do(app, "set StudentOption[6].toggle true", "call CreateGroupUI[1].SelectAll");
+            Assert.Equal(new[] { 2, 0, 1 }, groups.Groups.OrderBy(g => g.Index).Select(g => g.Students.Count()));
+            Do(app, "call CreateGroupUI[1].SelectAll");
+            Assert.Equal(new[] { 0, 3, 0 }, groups.Groups.OrderBy(g => g.Index).Select(g => g.Students.Count()));
 
             Do(app, "call CreateGroupUI[1].RemoveGroup", "call ConfirmPopup.OnConfirm", "call CreateGroupUI[0].RemoveGroup", "call ConfirmPopup.OnConfirm");
             Assert.Equal(new[] { 3, 0 }, groups.Groups.OrderBy(g => g.Index).Select(g => g.Students.Count()));

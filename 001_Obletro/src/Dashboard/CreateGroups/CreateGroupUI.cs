@@ -58,7 +58,7 @@ namespace Obletro.Dashboard.CreateGroups
             }
             else
             {
-                groupsRepository.RemoveStudent(group.Id, studentDevicesManager.AllStudents.Select(s => s.Id));
+                groupsRepository.RemoveStudent(group.Id, group.Students.ToArray());
             }
         }
 
