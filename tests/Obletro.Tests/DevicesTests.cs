@@ -272,6 +272,11 @@ namespace Obletro.Tests
                 headsets.Send($"slide 2 {slide} Kade");
                 Until(app, () => app.Do("show GroupViewStudentListTable").Contains("slideText: \"Kade\""), "group view shows the slide");
                 Assert.Contains("lessonText: \"Havenles\"", app.Do("show GroupViewStudentListTable"));
+                // HEADSET-1 plays the lesson but has reported no slide: the view opens without a video.
+                Assert.Equal("", app.Do("call GroupViewStudentListTableRow[0].RowClicked"));
+                Assert.Contains("lessonViewStudentName: \"Anna Bakker\"", app.Do("show StartLessonsPage"));
+                Assert.Equal(0, Resolve<VideoPlayerController>(app).TotalTime);
+                app.Do("call StartLessonsPage.BackToGroupClicked");
                 app.Do("call GroupViewStudentListTableRow[1].RowClicked");
                 Assert.Contains("lessonViewStudentName: \"Hanna Bos\"", app.Do("show StartLessonsPage"));
                 Until(app, () => Resolve<VideoPlayerController>(app).TotalTime > 0, "slide video loaded");

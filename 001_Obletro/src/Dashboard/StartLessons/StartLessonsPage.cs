@@ -184,10 +184,10 @@ namespace Obletro.Dashboard.StartLessons
 
             if (TryOpenLesson(row.DiscoveredDevice.CurrentLessonID, out viewingLesson))
             {
-                // Find returns null if the device's slide id is not in the lesson, and the next
-                // line would then throw.
+                // Find returns null if the device's slide id is not in the lesson (e.g. no slide
+                // reported yet); no video is set then.
                 Slide currentSlide = viewingLesson.Slides.Find(s => s.Id == row.DiscoveredDevice.CurrentSlideID);
-                if (libraryController.TryGetVideoFile(currentSlide.Background.VideoId, out var path))
+                if (currentSlide != null && libraryController.TryGetVideoFile(currentSlide.Background.VideoId, out var path))
                 {
                     videoPlayerUI.SetVideo(path, currentSlide.Background.Projection, currentSlide.Background.StereoPacking);
                 }
