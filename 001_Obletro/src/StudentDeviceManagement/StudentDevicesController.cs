@@ -45,11 +45,11 @@ namespace Obletro.StudentDeviceManagement
 			studentDevicesRepository.DivideDevicesOverStudents();
 		}
 
-		private string forcedDevices = string.Empty;
+		private readonly List<string> forcedDevices = new List<string>();
 		public void ForceConnectDevice(string id)
 		{
-			forcedDevices += id;
-			networkDiscoveryService.SetOwnProperty("forcedConnection", forcedDevices);
+			forcedDevices.Add(id);
+			networkDiscoveryService.SetOwnProperty("forcedConnection", string.Concat(forcedDevices));
 			networkDiscoveryService.Refresh();
 		}
 
@@ -61,10 +61,9 @@ namespace Obletro.StudentDeviceManagement
 
 		private void OnNewDevice(ClientMessage clientMessage)
 		{
-			if (forcedDevices.Contains(clientMessage.DeviceId))
+			if (forcedDevices.RemoveAll(id => id == clientMessage.DeviceId) > 0)
 			{
-				forcedDevices = forcedDevices.Replace(clientMessage.DeviceId, string.Empty);
-				networkDiscoveryService.SetOwnProperty("forcedConnection", forcedDevices);
+				networkDiscoveryService.SetOwnProperty("forcedConnection", string.Concat(forcedDevices));
 				networkDiscoveryService.Refresh();
 			}	
 			

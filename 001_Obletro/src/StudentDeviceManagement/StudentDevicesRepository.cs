@@ -76,8 +76,11 @@ namespace Obletro.StudentDeviceManagement
 					availableDevices.Enqueue(studentsAndDevices[studentIndex].ConnectedDevice);
 					studentsAndDevices.RemoveAt(studentIndex);
 					StudentsAndDeviceListChanged?.Invoke();
+					DeviceListChanged?.Invoke();
 				}
 			}
+
+			DivideDevicesOverStudents();
 		}
 
 		public void DivideDevicesOverStudents()
@@ -95,6 +98,11 @@ namespace Obletro.StudentDeviceManagement
 
 		public void AssignDeviceToStudent(string deviceId, long studentId)
 		{
+			if (!AllDevices.Any(d => d.Id == deviceId) || !AllStudents.Any(s => s.Id == studentId))
+			{
+				return;
+			}
+
 			var foundDeviceIndex = studentsAndDevices.FindIndex(d => d.ConnectedDevice.Id == deviceId);
 			if (foundDeviceIndex >= 0)
 			{
@@ -118,6 +126,7 @@ namespace Obletro.StudentDeviceManagement
 			AssignDeviceAndStudent(device, student);
 			TryRemoveStudentFromWaitingList(studentId);
 			TryRemoveDeviceFromWaitingList(deviceId);
+			StudentsAndDeviceListChanged?.Invoke();
 		}
 
 		public void AddDevice(string deviceId)
