@@ -392,35 +392,35 @@ public class FetchHelper
         fetchInstance = fetchInstance.Call<AndroidJavaObject>("getDownloadsWithStatus", statusesObj, new DownloadListFunc(callback));
     }
 
-    public int sizzeee;
+    public int downloadsCount;
 
-    public IEnumerator ddd()
+    public IEnumerator CountDownloads()
     {
-        sizzeee = -1;
+        downloadsCount = -1;
 
-        fetchInstance = fetchInstance.Call<AndroidJavaObject>("getDownloads",  new TestingCallback(Test));
+        fetchInstance = fetchInstance.Call<AndroidJavaObject>("getDownloads",  new DownloadsCallback(SetDownloadsCount));
 
         // Waits for the Java callback to set the count; -1 means no answer yet.
-        yield return new WaitWhile(() => sizzeee < 0);
+        yield return new WaitWhile(() => downloadsCount < 0);
     }
 
-    private void Test(AndroidJavaObject ajo)
+    private void SetDownloadsCount(AndroidJavaObject downloadsList)
     {
-        sizzeee = ajo.Call<int>("size");
+        downloadsCount = downloadsList.Call<int>("size");
     }
 
-    private class TestingCallback : AndroidJavaProxy
+    private class DownloadsCallback : AndroidJavaProxy
     {
         private UnityAction<AndroidJavaObject> callback;
 
-        public TestingCallback( UnityAction<AndroidJavaObject> callback) : base("nl.talviren.unityfetchhelper.functions.RequestFunc")
+        public DownloadsCallback( UnityAction<AndroidJavaObject> callback) : base("nl.talviren.unityfetchhelper.functions.RequestFunc")
         {
             this.callback = callback;
         }
 
-        void call(AndroidJavaObject updatedRequest)
+        void call(AndroidJavaObject downloadsList)
         {
-            callback?.Invoke(updatedRequest);
+            callback?.Invoke(downloadsList);
         }
     }
 }
