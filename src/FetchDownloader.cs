@@ -73,12 +73,12 @@ public class FetchDownloader : AUpdatingDownloader
             this.LongParameter1 = intParameter1;
         }
 
-        public EventBlock(AndroidJavaObject download, long intParameter1, long intParameter2)
+        public EventBlock(AndroidJavaObject download, long longParameter1, long longParameter2)
         {
             this.EventType = EventType.Progress;
             this.Download = download;
-            this.LongParameter1 = intParameter1;
-            this.LongParameter2 = intParameter2;
+            this.LongParameter1 = longParameter1;
+            this.LongParameter2 = longParameter2;
         }
     }
 
