@@ -121,7 +121,7 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
         loadStartTime = DateTime.UtcNow;
         // Keeps the old renderer, since choosing the new one below replaces activeRenderer before
         // its texture is freed.
-        Renderer currentSrenderer = activeRenderer;
+        Renderer previousRenderer = activeRenderer;
 
 
 
@@ -168,10 +168,10 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
             }
             else
             {
-                if (currentSrenderer?.sharedMaterial.mainTexture != null)
+                if (previousRenderer?.sharedMaterial.mainTexture != null)
                 {
                     // Frees the previous image texture before loading a new one.
-                    Destroy(currentSrenderer.sharedMaterial.mainTexture);
+                    Destroy(previousRenderer.sharedMaterial.mainTexture);
                 }
 
                 SingletonBehaviour<ImageDownloader>.Instance.GetImage(content.Path, OnImageLoaded, true);
@@ -273,11 +273,11 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
     {
         if (videoPlayer.targetTexture == null)
         {
-            var tempTexture = new RenderTexture(width, height, 0);
+            var targetTexture = new RenderTexture(width, height, 0);
 
-            tempTexture.Create();
+            targetTexture.Create();
 
-            videoPlayer.targetTexture = tempTexture;
+            videoPlayer.targetTexture = targetTexture;
         }
         else
         {
@@ -412,7 +412,7 @@ public class UnityMediaPlayer : MediaPlayer, IFadeCallback
         }
         else if (content[VideoType.stereo_tb])
         {
-            activeRenderer = activeRenderer = sphereController.SetRegularVideoSphere(VideoType.stereo_tb);
+            activeRenderer = sphereController.SetRegularVideoSphere(VideoType.stereo_tb);
             Debug.Log("VideoPlayer set to TopBottom stereo for Video content");
         }
         else if (content[VideoType.regular_2d])
