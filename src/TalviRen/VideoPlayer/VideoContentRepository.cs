@@ -171,15 +171,13 @@ namespace TalviRen.VideoPlayer{
             string iconPath = GetSupportingContent(path, name + "_icon", ref supportedImageFormats);
             string audioPath = GetSupportingContent(path, name, ref supportedAudioFormats);
 
-            VideoContent video = new VideoContent
+            return new VideoContent
             {
                 Path = path,
                 IconPath = iconPath,
                 Name = name,
                 TBE_AudioPath = audioPath
             };
-
-            return video;
         }
 
         private string GetSupportingContent(string path, string contentName, ref string[] supportedFormats, bool isBackground = false)
@@ -193,16 +191,16 @@ namespace TalviRen.VideoPlayer{
             foreach (var type in supportedFormats)
             {
                 // Formats are matched as a bare suffix with no dot, unlike the video scan.
-                string[] stuffInType = Directory.GetFiles(Path.GetDirectoryName(path), "*" + type);
-                foreach (var s in stuffInType)
+                string[] filesOfType = Directory.GetFiles(Path.GetDirectoryName(path), "*" + type);
+                foreach (var file in filesOfType)
                 {
-                    var iconName = Path.GetFileNameWithoutExtension(s).ToLower();
+                    var fileName = Path.GetFileNameWithoutExtension(file).ToLower();
                     // Names are compared ignoring case, and the first match in format order wins.
-                    if (string.Equals(iconName, contentName.ToLower()))
+                    if (string.Equals(fileName, contentName.ToLower()))
                     {
                         // GetContentInFolder starts a new list for each folder it scans.
-                        supportingIcons.Add(iconName);
-                        return s;
+                        supportingIcons.Add(fileName);
+                        return file;
                     }
                 }
             }
