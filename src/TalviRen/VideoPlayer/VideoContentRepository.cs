@@ -40,11 +40,11 @@ namespace TalviRen.VideoPlayer{
         {
             videoData = videoDataHolder;
 
-            if (!Permission.HasUserAuthorizedPermission("android.permission.READ_EXTERNAL_STORAGE"))
+            if (!Permission.HasUserAuthorizedPermission(Permission.ExternalStorageRead))
             {
                 Debug.LogError("No Read Permission");
             }
-            if (!Permission.HasUserAuthorizedPermission("android.permission.WRITE_EXTERNAL_STORAGE"))
+            if (!Permission.HasUserAuthorizedPermission(Permission.ExternalStorageWrite))
             {
                 Debug.LogError("No Write Permission");
             }
