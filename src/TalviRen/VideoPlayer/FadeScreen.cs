@@ -56,11 +56,10 @@ namespace TalviRen.VideoPlayer
 
             // Needs a CameraFadeCanvas prefab under a Resources folder and a camera tagged
             // MainCamera, otherwise this throws.
-            var obj = Instantiate(Resources.Load("CameraFadeCanvas")) as GameObject;
-            var cam = Camera.main;
-            obj.transform.SetParent(cam.transform);
+            var fadeCanvas = Instantiate(Resources.Load("CameraFadeCanvas")) as GameObject;
+            fadeCanvas.transform.SetParent(Camera.main.transform);
 
-            return obj.GetComponentInChildren<FadeScreen>();
+            return fadeCanvas.GetComponentInChildren<FadeScreen>();
         }
 
         private void Awake()
