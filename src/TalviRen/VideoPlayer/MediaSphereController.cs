@@ -47,7 +47,7 @@ namespace TalviRen.VideoPlayer
         {
             DisableAllSpheres();
             // Every Set method turns all spheres off first, so only one is ever visible.
-            DisableKeywords(sphereRegularVideo, GetKeyword(videoType));
+            EnableOnlyKeyword(sphereRegularVideo, GetKeyword(videoType));
             sphereRegularVideo.gameObject.SetActive(true);
             return sphereRegularVideo;
         }
@@ -55,7 +55,7 @@ namespace TalviRen.VideoPlayer
         public Renderer SetRegularImageSphere(VideoType videoType)
         {
             DisableAllSpheres();
-            DisableKeywords(sphereRegularImage, GetKeyword(videoType));
+            EnableOnlyKeyword(sphereRegularImage, GetKeyword(videoType));
             sphereRegularImage.gameObject.SetActive(true);
             return sphereRegularImage;
         }
@@ -63,7 +63,7 @@ namespace TalviRen.VideoPlayer
         public Renderer SetEAC_MonoVideo()
         {
             DisableAllSpheres();
-            DisableKeywords(sphereEAC_MonoVideo, "MONOSCOPIC");
+            EnableOnlyKeyword(sphereEAC_MonoVideo, "MONOSCOPIC");
             sphereEAC_MonoVideo.gameObject.SetActive(true);
             return sphereEAC_MonoVideo;
         }
@@ -71,7 +71,7 @@ namespace TalviRen.VideoPlayer
         public Renderer SetEAC_StereoVideo()
         {
             DisableAllSpheres();
-            DisableKeywords(sphereEAC_StereoVideo, "STEREO_LEFT_RIGHT");
+            EnableOnlyKeyword(sphereEAC_StereoVideo, "STEREO_LEFT_RIGHT");
             sphereEAC_StereoVideo.gameObject.SetActive(true);
             return sphereEAC_StereoVideo;
         }
@@ -79,7 +79,7 @@ namespace TalviRen.VideoPlayer
         public Renderer Set2D()
         {
             DisableAllSpheres();
-            DisableKeywords(sphere2d, "MONOSCOPIC");
+            EnableOnlyKeyword(sphere2d, "MONOSCOPIC");
             sphere2d.gameObject.SetActive(true);
             return sphere2d;
         }
@@ -93,7 +93,7 @@ namespace TalviRen.VideoPlayer
             applyToMesh.ForceUpdate();
         }
 
-        private void DisableKeywords(Renderer renderer, string keyword)
+        private void EnableOnlyKeyword(Renderer renderer, string keyword)
         {
             // Clears all layout keywords before enabling one, so that exactly one shader variant
             // is active; .material instantiates a per-renderer material.
