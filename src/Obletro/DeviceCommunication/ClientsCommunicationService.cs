@@ -57,7 +57,7 @@ namespace Obletro.DeviceCommunication
 
         public async Task RunClientAsync(TcpClient tcpClient)
         {
-            var flux = new AsyncTcpClient
+            var client = new AsyncTcpClient
             {
                 ServerTcpClient = tcpClient,
                 RemoteEndPoint = tcpClient.Client.RemoteEndPoint,
@@ -67,7 +67,7 @@ namespace Obletro.DeviceCommunication
             };
             try
             {
-                await flux.RunAsync();
+                await client.RunAsync();
             }
             catch (Exception e)
             {
