@@ -111,13 +111,13 @@ namespace Obletro.Dashboard.StartLessons
                 var student = studentDevicesRepository.AllStudents.First(s => s.Id == studentId);
                 // A student without a paired device gets a null device, and the row then shows
                 // blank status fields.
-                StudentAndDevice stsAndDevice = studentDevicesRepository.StudentAndDevices.FirstOrDefault(sd => sd.Student.Id == studentId);
+                StudentAndDevice studentAndDevice = studentDevicesRepository.StudentAndDevices.FirstOrDefault(sd => sd.Student.Id == studentId);
                 DiscoveredDevice discoveredDevice = null;
-                if (stsAndDevice != null)
+                if (studentAndDevice != null)
                 {
                     // The return value is ignored. If the device is not currently discovered,
                     // discoveredDevice stays null and the row is shown as empty.
-                    networkDiscoveryService.TryGetDiscoveredDevice(stsAndDevice.ConnectedDevice.Id, out discoveredDevice);
+                    networkDiscoveryService.TryGetDiscoveredDevice(studentAndDevice.ConnectedDevice.Id, out discoveredDevice);
                 }
                 
                 var row = Instantiate(rowPrefab, rowParent);
