@@ -31,8 +31,8 @@ namespace Obletro.Dashboard.StartLessons
             Student = student;
             DiscoveredDevice = discoveredDevice;
             studentText.text = Student.Name;
-            lessonText.text = discoveredDevice?.CurrentLessonName?.ToString();
-            slideText.text = discoveredDevice?.CurrentSlideName?.ToString();
+            lessonText.text = discoveredDevice?.CurrentLessonName;
+            slideText.text = discoveredDevice?.CurrentSlideName;
             // With a null device this yields null, so the field is cleared. Otherwise it shows
             // whole seconds, so 12.6 displays as "13".
             timeText.text = discoveredDevice?.CurrentSlideTimeSeconds.ToString("F0");
