@@ -87,9 +87,9 @@ namespace Obletro.Dashboard.StartLessons
 
             // The running and paused state is read back from the command manager, so a rebuilt
             // card shows the lesson that was last sent to this group.
-            if (commandManager.TryGetLastGroupLesson(group.Index, out Video360ListResponse allData))
+            if (commandManager.TryGetLastGroupLesson(group.Index, out Video360ListResponse lastLesson))
             {
-                currentLessonText.text = allData.Title;
+                currentLessonText.text = lastLesson.Title;
                 SetStopButtonActive();
                 // When paused, resume replaces pause after SetStopButtonActive has already shown
                 // pause.
