@@ -17,17 +17,17 @@ namespace Obletro.UI
             // The template stays hidden so it never shows as a cell itself.
             simpleValue.gameObject.SetActive(false);
 
-            foreach (var oValue in createdTextFields)
-                Destroy(oValue.gameObject);
+            foreach (var oldField in createdTextFields)
+                Destroy(oldField.gameObject);
             createdTextFields.Clear();
 
-            foreach (var vValue in values)
+            foreach (var value in values)
             {
                 var newField = Instantiate(simpleValue, this.transform);
                 // Copies inherit the hidden template's inactive state, so each must be switched
                 // on.
                 newField.gameObject.SetActive(true);
-                newField.Setup(vValue);
+                newField.Setup(value);
                 createdTextFields.Add(newField);
             }
         }
