@@ -158,7 +158,7 @@ namespace Obletro.Dashboard.SelectStudent
             }
 
             // Show checked all if more than half of the users are selected
-            selectAll = numberOfAlreadySelectedStudents == 0 || numberOfAlreadySelectedStudents < Mathf.Floor((int)usersInList.Count / 2f);
+            selectAll = numberOfAlreadySelectedStudents == 0 || numberOfAlreadySelectedStudents < Mathf.Floor(usersInList.Count / 2f);
             selectAllText.text = selectAll ? "Selecteer alles" : "Deselecteer alles";
             resultText.text = string.IsNullOrEmpty(textField.text) ? $"Alle studenten" : $"Resultaat van '{textField.text}'";
         }
