@@ -41,9 +41,9 @@ namespace Obletro.UI
         /// Leaves the connected device unset, so Disconnect and SetStudentOfDevice need
         /// SetupForDevice first.
         /// </summary>
-        public void SetupForStudent(StudentDevicesController studentDevicesManager, Student student)
+        public void SetupForStudent(StudentDevicesController studentDevicesController, Student student)
         {
-            this.studentDevicesController = studentDevicesManager;
+            this.studentDevicesController = studentDevicesController;
 
             connectButton.interactable = false;
             dropdown.interactable = false;
