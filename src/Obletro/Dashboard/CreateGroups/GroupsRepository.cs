@@ -106,14 +106,14 @@ namespace Obletro.Dashboard.CreateGroups
 
         }
 
-        public void RemoveStudent(Guid id, IEnumerable<long> studentId)
+        public void RemoveStudent(Guid id, IEnumerable<long> studentIds)
         {
             if (groups.TryGetValue(id, out var group))
             {
-                group.RemoveStudents(studentId);
+                group.RemoveStudents(studentIds);
                 // Moving to group 1 also runs AddStudents, so the students get group 1's lesson or
                 // a stop command.
-                AddStudents(firstGroup, studentId.ToArray());
+                AddStudents(firstGroup, studentIds.ToArray());
                 ListChanged?.Invoke();
             }
         }
