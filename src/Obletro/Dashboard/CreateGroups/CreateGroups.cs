@@ -12,7 +12,7 @@ namespace Obletro.Dashboard.CreateGroups
         [Inject]
         GroupsRepository groupsRepository;
         [Inject]
-        CreateGroupUI.Factory groupPrefab;
+        CreateGroupUI.Factory groupUIFactory;
         [SerializeField]
         private RectTransform addButtonContainer;
 
@@ -50,7 +50,7 @@ namespace Obletro.Dashboard.CreateGroups
 
             foreach (var g in groupsRepository.Groups.OrderBy(g => g.Index))
             {
-                var groupUI = groupPrefab.Create(g);
+                var groupUI = groupUIFactory.Create(g);
                 groupUI.transform.SetParent(transform, false);
                 createdGroups.Add(groupUI);
             }
