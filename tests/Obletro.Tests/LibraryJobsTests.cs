@@ -302,7 +302,7 @@ namespace Obletro.Tests
             var lesson = new Lesson { Name = title };
             lesson.Slides.AddRange(videos.Select(v => new Slide { Name = "Dia", Id = Guid.NewGuid(), Background = new Media360 { VideoId = v } }));
             FileHelper.SaveLesson(lesson, Path.Combine(Directory.CreateDirectory(folder).FullName, "lesson.json"));
-            FileHelper.SaveLessonEditDate(new LessonEditData { AddedVideos = videos.ToList(), AddedImages = new() }, Path.Combine(folder, "editData.json"));
+            FileHelper.SaveLessonEditData(new LessonEditData { AddedVideos = videos.ToList(), AddedImages = new() }, Path.Combine(folder, "editData.json"));
             ZipFile.CreateFromDirectory(folder, folder + ".zip");
             Await(Api.UploadLessonAsync(id, new FileInfo(folder + ".zip"), _ => { }));
             return id;

@@ -112,7 +112,7 @@ namespace Obletro.Creator
 
             //Overwrite files
             FileHelper.SaveLesson(lesson, lessonPath);
-            FileHelper.SaveLessonEditDate(lessonData, editDataPath);
+            FileHelper.SaveLessonEditData(lessonData, editDataPath);
 
             //Zip
             ZipFile.CreateFromDirectory(unpackedPath, zipFile);
@@ -300,7 +300,7 @@ namespace Obletro.Creator
                 }
 
                 FileHelper.SaveLesson(editLessonRepository.EditingLesson, lessonPath);
-                FileHelper.SaveLessonEditDate(lessonEditData, editDataPath);
+                FileHelper.SaveLessonEditData(lessonEditData, editDataPath);
                 
                 // CreateFromDirectory throws when the target exists; File.Delete is a no-op when
                 // it is missing.

@@ -25,7 +25,7 @@ namespace Obletro.Utilities
             return JsonConvert.DeserializeObject<Lessons.Lesson>(File.ReadAllText(fileTarget), GetSettings());
         }
 
-        public static void SaveLessonEditDate(LessonEditData lessonEditData, string fileTarget)
+        public static void SaveLessonEditData(LessonEditData lessonEditData, string fileTarget)
         {
             string json = JsonConvert.SerializeObject(lessonEditData, GetSettings());
             File.WriteAllText(fileTarget, json);
