@@ -143,11 +143,11 @@ namespace Obletro.VideoPlayer
 
             if (videoPlayerController.VideoSeekActive)
             {
-                var dragWidth = Mathf.FloorToInt(slider.value / 60f);
-                var heigth = Mathf.FloorToInt(slider.value % 60);
+                var minutes = Mathf.FloorToInt(slider.value / 60f);
+                var seconds = Mathf.FloorToInt(slider.value % 60);
 
                 // The time is shown as mm:ss. For example, 125 s shows as 02:05.
-                timeText.text = $"{dragWidth:00}:{heigth:00}";
+                timeText.text = $"{minutes:00}:{seconds:00}";
             }
             else
             {
@@ -157,10 +157,10 @@ namespace Obletro.VideoPlayer
                 // trigger a seek back into the player.
                 slider.SetValueWithoutNotify(videoPlayerController.CurrentTime);
 
-                var dragWidth = Mathf.FloorToInt(videoPlayerController.CurrentTime / 60f);
-                var heigth = Mathf.FloorToInt(videoPlayerController.CurrentTime % 60);
+                var minutes = Mathf.FloorToInt(videoPlayerController.CurrentTime / 60f);
+                var seconds = Mathf.FloorToInt(videoPlayerController.CurrentTime % 60);
 
-                timeText.text = $"{dragWidth:00}:{heigth:00}";
+                timeText.text = $"{minutes:00}:{seconds:00}";
 
                 audioButtonImage.sprite = videoPlayerController.AudioEnabled ? audoEnabledIcon : audioDisableIcon;
 
