@@ -79,7 +79,7 @@ namespace Obletro.Creator
                 {
                     editLessonService.RenameSlide(slide.Id, newName);
                 };
-                createdSlide.SetAsFirstVideo = () =>
+                createdSlide.SetAsFirstSlideAction = () =>
                 {
                     editLessonService.SetAsFirstSlide(slide.Id);
                 };

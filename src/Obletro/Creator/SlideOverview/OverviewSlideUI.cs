@@ -31,7 +31,7 @@ namespace Obletro.Creator.SlideOverview
         private int originalVideoValue;
 
         public Action RemoveAction { get; set; }
-        public Action SetAsFirstVideo { get; set; }
+        public Action SetAsFirstSlideAction { get; set; }
         public Action<long> SelectVideoAction { get; set; }
         public Action<string> NameChangedAction { get; set; }
 
@@ -113,7 +113,7 @@ namespace Obletro.Creator.SlideOverview
 
         public void OnSetAsFirstSlide()
         {
-            SetAsFirstVideo?.Invoke();
+            SetAsFirstSlideAction?.Invoke();
         }
 
         private void OnEnable()
