@@ -86,7 +86,7 @@ namespace Obletro.Creator
             // Only the shared videos stay selectable; old ids not in the response are dropped.
             lessonData.AddedVideos = newVideos.Values.ToList();
 
-            bool changesMade = false;
+            bool hasUnmatchedVideo = false;
 
             foreach (Slide slide in lesson.Slides)
             {
@@ -100,11 +100,11 @@ namespace Obletro.Creator
                 {
                     // Only decides whether to warn the user; the lesson is still saved and
                     // uploaded with the unmatched ids.
-                    changesMade = true;
+                    hasUnmatchedVideo = true;
                 }
             }
 
-            if (changesMade)
+            if (hasUnmatchedVideo)
             {
                 errorPopupFactory.Create(
                     "Helaas bestaan niet alle video's van deze les. Bewerk deze les om het op te lossen.");
