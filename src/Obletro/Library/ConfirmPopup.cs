@@ -13,14 +13,14 @@ namespace Obletro.Library
         [SerializeField] private TMP_Text titleText;
         [SerializeField] private TMP_Text bodyText;
 
-        Action cornfimAction;
+        Action confirmAction;
 
         [Inject]
         public void Inject(string title, string text, Action confirmAction, Canvas canvas)
         {
             titleText.text = title;
             bodyText.text = text;
-            cornfimAction = confirmAction;
+            this.confirmAction = confirmAction;
             gameObject.SetActive(true);
             transform.SetParent(canvas.transform, false);
         }
@@ -34,7 +34,7 @@ namespace Obletro.Library
         {
             // Runs before the popup is destroyed, so any async work the action starts goes on
             // without the popup.
-            cornfimAction?.Invoke();
+            confirmAction?.Invoke();
             OnClose();
         }
 
