@@ -72,13 +72,13 @@ namespace Obletro.Library {
 		/// </summary>
 		private void OnEnable() {
 			projectionDrowdown.onValueChanged.AddListener(OnProjectionChanged);
-			stereoPackingDropdown.onValueChanged.AddListener(OnstereoPackingChanged);
+			stereoPackingDropdown.onValueChanged.AddListener(OnStereoPackingChanged);
 			publicToggle.ValueChanged.AddListener(OnPublicChanged);
 		}
 
 		private void OnDisable() {
 			projectionDrowdown.onValueChanged.RemoveListener(OnProjectionChanged);
-			stereoPackingDropdown.onValueChanged.RemoveListener(OnstereoPackingChanged);
+			stereoPackingDropdown.onValueChanged.RemoveListener(OnStereoPackingChanged);
 			publicToggle.ValueChanged.RemoveListener(OnPublicChanged);
 		}
 
@@ -101,8 +101,8 @@ namespace Obletro.Library {
 			publicToggle.SetState(isPublic);
 			// Setting the dropdown values fires onValueChanged, which writes the same selections
 			// back through the handlers.
-			projectionDrowdown.value = GetProjectionUpdate(selectedProjection);
-			stereoPackingDropdown.value = GetstereoPacking(stereoPacking);
+			projectionDrowdown.value = GetProjectionIndex(selectedProjection);
+			stereoPackingDropdown.value = GetStereoPackingIndex(stereoPacking);
 
 			if (thumbnail != null) {
 				image.sprite = thumbnail;
@@ -117,7 +117,7 @@ namespace Obletro.Library {
 		}
 
 		/// <summary>
-		/// Dropdown index order must match GetProjectionUpdate: 0 is Equirectangular, 1 is
+		/// Dropdown index order must match GetProjectionIndex: 0 is Equirectangular, 1 is
 		/// Equiangular. An unknown index keeps the previous selection.
 		/// </summary>
 		private void OnProjectionChanged(int index) {
@@ -135,10 +135,10 @@ namespace Obletro.Library {
 		}
 
 		/// <summary>
-		/// Dropdown index order must match GetstereoPacking: 0 Monoscopic, 1 StereoTopBottom, 2
+		/// Dropdown index order must match GetStereoPackingIndex: 0 Monoscopic, 1 StereoTopBottom, 2
 		/// StereoLeft. An unknown index keeps the previous selection.
 		/// </summary>
-		private void OnstereoPackingChanged(int index) {
+		private void OnStereoPackingChanged(int index) {
 			switch (index) {
 				case 0:
 					stereoPacking = StereoPacking.Monoscopic;
@@ -158,7 +158,7 @@ namespace Obletro.Library {
 		/// <summary>
 		/// Reverse of OnProjectionChanged; unmapped values are logged and shown as index 0.
 		/// </summary>
-		private int GetProjectionUpdate(Projection projection) {
+		private int GetProjectionIndex(Projection projection) {
 			switch (projection) {
 				case Projection.Equirectangular:
 					return 0;
@@ -172,9 +172,9 @@ namespace Obletro.Library {
 		}
 
 		/// <summary>
-		/// Reverse of OnstereoPackingChanged; unmapped values are logged and shown as index 0.
+		/// Reverse of OnStereoPackingChanged; unmapped values are logged and shown as index 0.
 		/// </summary>
-		private int GetstereoPacking(StereoPacking stereoPacking) {
+		private int GetStereoPackingIndex(StereoPacking stereoPacking) {
 			switch (stereoPacking) {
 				case StereoPacking.Monoscopic:
 					return 0;

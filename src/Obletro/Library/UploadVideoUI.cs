@@ -95,14 +95,14 @@ namespace Obletro.Library
         void OnEnable()
         {
             projectionDrowdown.onValueChanged.AddListener(OnProjectionChanged);
-            stereoPackingDropdown.onValueChanged.AddListener(OnstereoPackingChanged);
+            stereoPackingDropdown.onValueChanged.AddListener(OnStereoPackingChanged);
             publicToggle.ValueChanged.AddListener(OnPublicChanged);
         }
 
         void OnDisable()
         {
             projectionDrowdown.onValueChanged.RemoveListener(OnProjectionChanged);
-            stereoPackingDropdown.onValueChanged.RemoveListener(OnstereoPackingChanged);
+            stereoPackingDropdown.onValueChanged.RemoveListener(OnStereoPackingChanged);
             publicToggle.ValueChanged.RemoveListener(OnPublicChanged);
         }
 
@@ -134,7 +134,7 @@ namespace Obletro.Library
         /// <summary>
         /// Indices 0–2 map to Monoscopic, TopBottom and Left in this order.
         /// </summary>
-        void OnstereoPackingChanged(int index)
+        void OnStereoPackingChanged(int index)
         {
             switch (index)
             {
