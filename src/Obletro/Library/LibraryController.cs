@@ -349,24 +349,24 @@ namespace Obletro.Library {
         public async void PreloadVideo(long id) {
             Debug.Log($"Preload video {id}");
 
-            PreloadVideoLessonWithoutNotify(id);
+            PreloadVideoWithoutNotify(id);
 
             PreloadChanged?.Invoke();
         }
 
-        public void PreloadVideoLessonWithoutNotify(long id) {
+        public void PreloadVideoWithoutNotify(long id) {
             PlayerPrefsPreloadSelector.AddPreloadedMedia(id);
         }
 
         public void UndoPreloadVideo(long id) {
             Debug.Log($"Undo preload video {id}");
 
-            UndoPreloadVideoLessonWithoutNotify(id);
+            UndoPreloadVideoWithoutNotify(id);
 
             PreloadChanged?.Invoke();
         }
 
-        public void UndoPreloadVideoLessonWithoutNotify(long id) {
+        public void UndoPreloadVideoWithoutNotify(long id) {
             PlayerPrefsPreloadSelector.RemovePreloadedMedia(id);
         }
 
