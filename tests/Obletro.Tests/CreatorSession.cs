@@ -40,7 +40,7 @@ sealed class CreatorSession : IDisposable
     long Upload(string title, int seconds)
     {
         var api = Get<ApiService>();
-        Await(api.UploadVideAsync(new FileInfo(Mp4(seconds)), title, Data.Api.Model.VideoFile.VisibilityChoicesEnum.Private, _ => { }));
+        Await(api.UploadVideoAsync(new FileInfo(Mp4(seconds)), title, Data.Api.Model.VideoFile.VisibilityChoicesEnum.Private, _ => { }));
         var id = Await(api.GetAllVideoFiles(1)).Results.First(v => v.Title == title).Id;
         PlayerPrefsPreloadSelector.AddPreloadedMedia(id);
         return id;

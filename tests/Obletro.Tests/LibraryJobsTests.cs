@@ -288,7 +288,7 @@ namespace Obletro.Tests
 
         long Video(string title)
         {
-            Await(Api.UploadVideAsync(new FileInfo(Mp4(Path.Combine(app.DataPath, "clip.mp4"))), title, VideoFile.VisibilityChoicesEnum.Private, _ => { }));
+            Await(Api.UploadVideoAsync(new FileInfo(Mp4(Path.Combine(app.DataPath, "clip.mp4"))), title, VideoFile.VisibilityChoicesEnum.Private, _ => { }));
             return Await(Api.GetAllVideoFiles(1)).Results.First(v => v.Title == title).Id;
         }
 

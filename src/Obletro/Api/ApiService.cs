@@ -108,7 +108,7 @@ namespace Obletro.Api
             return await webRequest.CreatePutRequest<Video360CreateBody, Video360ListResponse>(uri, contentCreateBody);
         }
 
-        public async Task<VideoFile> UploadVideAsync(FileInfo fileInfo, string title, VideoFile.VisibilityChoicesEnum visibility, Action<float> progressUpdateAction)
+        public async Task<VideoFile> UploadVideoAsync(FileInfo fileInfo, string title, VideoFile.VisibilityChoicesEnum visibility, Action<float> progressUpdateAction)
         {
             var data = new Dictionary<string, string>();
             // The enum name is sent lowercased, e.g. a member named Public becomes "public".

@@ -50,7 +50,7 @@ namespace Obletro.Library {
         /// indicating the progress of the file being uploaded
         /// </param>
         public async Task AddNewVideoAsync(FileInfo fileInfo, string title, VideoFile.VisibilityChoicesEnum visibility, Action<float> progressUpdateAction) {
-            await apiService.UploadVideAsync(fileInfo, title, visibility, progressUpdateAction);
+            await apiService.UploadVideoAsync(fileInfo, title, visibility, progressUpdateAction);
 
             // Raised only on success; if the upload throws the event is skipped.
             LibraryChanged?.Invoke();
