@@ -117,8 +117,7 @@ namespace Obletro.Api
             
             var uri = new Uri(BaseUri, $"/content/video-file/");
             // The file goes in the form field "video", alongside the title and visibility fields.
-            var response = await webRequest.PostUploadRequest<VideoFile>(uri, data, "video", fileInfo, progressUpdateAction);
-            return response;
+            return await webRequest.PostUploadRequest<VideoFile>(uri, data, "video", fileInfo, progressUpdateAction);
         }
 
         public async Task<VideoFile> UpdateVideoAsync(long id, string title, VideoFile.VisibilityChoicesEnum visibility)
@@ -140,9 +139,7 @@ namespace Obletro.Api
 
             // Empty on purpose: only the file part, under the field "files", is sent.
             var data = new Dictionary<string, string>();
-            var response =
-                await webRequest.PostUploadRequest<InlineResponse2003>(uri, data, "files", fileInfo, progressUpdateAction);
-            return response;
+            return await webRequest.PostUploadRequest<InlineResponse2003>(uri, data, "files", fileInfo, progressUpdateAction);
         }
 
         public async Task DeleteVideoAsync(long contentId)
