@@ -105,7 +105,7 @@ namespace Obletro.Api
             Video360CreateBody contentCreateBody)
         {
             var uri = new Uri(BaseUri, $"content/{contentId}");
-            return await webRequest.CreatePutRequest<Video360CreateBody, Video360ListResponse>(uri, contentCreateBody);
+            return await webRequest.PutRequest<Video360CreateBody, Video360ListResponse>(uri, contentCreateBody);
         }
 
         public async Task<VideoFile> UploadVideoAsync(FileInfo fileInfo, string title, VideoFile.VisibilityChoicesEnum visibility, Action<float> progressUpdateAction)
@@ -130,7 +130,7 @@ namespace Obletro.Api
 
             // Sends the same form fields as the upload but no file, so only title and visibility
             // change.
-            return await webRequest.CreatePutRequest<VideoFile>(uri, data);
+            return await webRequest.PutRequest<VideoFile>(uri, data);
         }
 
         public async Task<InlineResponse2003> UploadLessonAsync(long lessonId, FileInfo fileInfo, Action<float> progressUpdateAction)

@@ -55,7 +55,7 @@ namespace Obletro.Api
             }
         }
 
-        public async Task<TResponse> CreatePutRequest<TBody, TResponse>(Uri uri, TBody body)
+        public async Task<TResponse> PutRequest<TBody, TResponse>(Uri uri, TBody body)
         {
             using (var request = UnityWebRequest.Put(uri.AbsoluteUri, ToJsonBytes(body)))
             {
@@ -68,7 +68,7 @@ namespace Obletro.Api
         /// <summary>
         /// Sends the fields as a url-encoded form.
         /// </summary>
-        public async Task<TResponse> CreatePutRequest<TResponse>(Uri uri, Dictionary<string, string> data)
+        public async Task<TResponse> PutRequest<TResponse>(Uri uri, Dictionary<string, string> data)
         {
             var form = string.Join("&", data.Select(pair => Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value ?? string.Empty)));
 
