@@ -60,9 +60,9 @@ namespace Obletro.Login
 					listener.Prefixes.Add(url);
 					listener.Start();
 
-					var theUrl = authorizationEndpoint + "?next=" + System.Uri.EscapeDataString(url);
-					print(theUrl);
-					if (System.Uri.TryCreate(theUrl, System.UriKind.Absolute, out var webAuthUri))
+					var authorizationUrl = authorizationEndpoint + "?next=" + System.Uri.EscapeDataString(url);
+					print(authorizationUrl);
+					if (System.Uri.TryCreate(authorizationUrl, System.UriKind.Absolute, out var webAuthUri))
 					{
 						WrapProcess(Process.Start(new ProcessStartInfo(webAuthUri.AbsoluteUri) { UseShellExecute = true }));
 
@@ -75,8 +75,8 @@ namespace Obletro.Login
 						var jsonAccessToken = JsonWebToken.Decode(accessToken, signingKey, false);
 						var jsonRefreshToken = JsonWebToken.Decode(refreshToken, signingKey, false);
 						apiService.SetBearerToken(accessToken);
-						var accessTokenJson = JsonConvert.DeserializeObject<AuthToken>(jsonAccessToken);
-						RefreshTimer(accessTokenJson, refreshToken).WrapErrors();
+						var decodedAccessToken = JsonConvert.DeserializeObject<AuthToken>(jsonAccessToken);
+						RefreshTimer(decodedAccessToken, refreshToken).WrapErrors();
 
 						CurrentUser = await apiService.GetUser();
 						UpdatePlayerPrefs(CurrentUser.Id.ToString());
@@ -126,8 +126,8 @@ namespace Obletro.Login
 
 			var refreshedToken = await apiService.GetRefreshToken(new TokenRefreshBody { Refresh = refreshToken });
 			apiService.SetBearerToken(refreshedToken.Access);
-			var refreshTokenJson = JsonConvert.DeserializeObject<AuthToken>(JsonWebToken.Decode(refreshedToken.Access, signingKey, false));
-			RefreshTimer(refreshTokenJson, refreshToken).WrapErrors();
+			var decodedAccessToken = JsonConvert.DeserializeObject<AuthToken>(JsonWebToken.Decode(refreshedToken.Access, signingKey, false));
+			RefreshTimer(decodedAccessToken, refreshToken).WrapErrors();
 		}
 
 		private void UpdatePlayerPrefs(string userId)
