@@ -122,13 +122,13 @@ namespace Obletro.Library
 
         public static void AddForcedPreloadedMedia(IEnumerable<long> ids)
         {
-            var preloadedMedia = GetForcedPreloadedMedia();
+            var forcedPreloadedMedia = GetForcedPreloadedMedia();
 
             foreach (var id in ids)
-                if (!preloadedMedia.Contains(id))
-                    preloadedMedia.Add(id);
+                if (!forcedPreloadedMedia.Contains(id))
+                    forcedPreloadedMedia.Add(id);
 
-            PlayerPrefs.SetString(PPForcedPreloadedMedia, JsonConvert.SerializeObject(preloadedMedia));
+            PlayerPrefs.SetString(PPForcedPreloadedMedia, JsonConvert.SerializeObject(forcedPreloadedMedia));
             PlayerPrefs.Save();
         }
 
