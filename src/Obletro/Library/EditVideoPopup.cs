@@ -45,8 +45,6 @@ namespace Obletro.Library {
 			// rather than its world position.
 			transform.SetParent(canvas.transform, false);
 
-			this.libraryController = libraryController;
-
 			// Runs as async void: injection returns before the fields are filled, and the loading
 			// overlay covers the form until then.
 			LoadData(videoId);
